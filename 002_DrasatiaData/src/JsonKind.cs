@@ -1,0 +1,4 @@
+namespace Drasatia.Data;
+
+/// <summary>Art eines JSON-Werts.</summary>
+public enum JsonKind { Null, Bool, Number, String, Array, Object }
