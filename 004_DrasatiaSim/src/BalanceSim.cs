@@ -204,7 +204,7 @@ namespace Drasatia.Sim
                 battle.Tick(Step);
                 foreach (var ev in battle.DrainEvents())
                 {
-                    if (ev.Kind == CombatEventKind.Damage && ev.TargetId == player.Id)
+                    if (ev.Kind == EventKind.Damage && ev.TargetId == player.Id)
                     {
                         // Damage from units without a creature, or already removed, is booked
                         // under "?".

@@ -138,8 +138,8 @@ public sealed class DungeonLayout
     {
         // Math.Round rounds midpoints to even, so a center at 0.5 maps to 0 and one at 1.5 maps to
         // 2.
-        int ax = (int)Math.Round(a.Center.X), ay = (int)Math.Round(a.Center.Y);
-        int bx = (int)Math.Round(b.Center.X), by = (int)Math.Round(b.Center.Y);
+        int ax = (int)Math.Round(a.Center.I), ay = (int)Math.Round(a.Center.J);
+        int bx = (int)Math.Round(b.Center.I), by = (int)Math.Round(b.Center.J);
         void Mark(int i, int j) { if (!_cells.ContainsKey((i, j))) _cells[(i, j)] = Corridor; }
         if (horizontalFirst)
         {
@@ -177,5 +177,5 @@ public sealed class DungeonLayout
     /// Manhattan distance between room centers, which matches the grid-aligned L-corridors.
     /// </summary>
     private static float Dist(DungeonRoom a, DungeonRoom b)
-        => Math.Abs(a.Center.X - b.Center.X) + Math.Abs(a.Center.Y - b.Center.Y);
+        => Math.Abs(a.Center.I - b.Center.I) + Math.Abs(a.Center.J - b.Center.J);
 }

@@ -117,7 +117,7 @@ public static class Travel
     public static long Cost(int level) => 1 + Math.Max(1, level) / 2;
 
     /// <summary>Ergebnis der Vorab-Prüfung; abgebucht wird dabei nichts.</summary>
-    public enum Result { Ok, Unknown, NotDiscovered, SameStone, NotEnoughGold }
+    public enum Result { Ok, Unknown, NotDiscovered, SameStone, NotEnoughGold, InCombat }
 
     public static Result CanTravel(ContentDb db, System.Collections.Generic.ICollection<string> discovered,
         string fromId, string toId, CharacterSheet sheet)

@@ -92,7 +92,7 @@ namespace Drasatia.Sim.Combat
             var owner = ownerId != 0 ? Get(ownerId) : null;
             // A summon takes its owner's team. Without an owner, or with an owner id that no
             // longer resolves, the creature becomes a foe.
-            var team = owner?.Team ?? Team.Foe;
+            var team = owner?.Team ?? Team.Monsters;
 
             var u = new Unit(_nextId++, team, c.Name.De, level, null, c, ResourceKind.Energy, ownerId)
             {
@@ -124,7 +124,7 @@ namespace Drasatia.Sim.Combat
             var owner = ownerId != 0 ? Get(ownerId) : null;
             // A sheet always means the Players team. Otherwise the owner's team is used, and foe
             // is the fallback.
-            var team = sheet != null ? Team.Players : owner?.Team ?? Team.Foe;
+            var team = sheet != null ? Team.Players : owner?.Team ?? Team.Monsters;
             var u = new Unit(id, team, sheet != null ? sheet.Name : c.Name.De, level, sheet, c,
                 sheet != null ? sheet.Class.Resource : ResourceKind.Energy, ownerId)
             {
@@ -631,7 +631,7 @@ namespace Drasatia.Sim.Combat
 
         private void ApplyAura(Unit target, EffectSpec e, Unit src, string skillId, int rank)
         {
-            float amount = e.Type == EffectType.Periodic
+            float amount = e.Type == EffectType.Dot
                 ? e.Amount * RankLevel(src, rank) * Scale(src, ScaleKind.Spell)
                 : e.Type == EffectType.Absorb ? e.Amount * RankLevel(src, rank) : e.Amount;
 
@@ -789,9 +789,11 @@ namespace Drasatia.Sim.Combat
 
             // Gold is always taken in full. Items move only while the bag accepts them, and the
             // rest stay in the drop.
+            bool moved = d.Gold > 0;
             if (d.Gold > 0) { p.Sheet.Gear.AddGold(d.Gold); d.Gold = 0; }
             foreach (var it in d.Items.ToList())
-                if (p.Sheet.Gear.AddToBag(it)) d.Items.Remove(it);
+                if (p.Sheet.Gear.AddToBag(it)) { d.Items.Remove(it); moved = true; }
+            if (!moved) return false;
 
             // leere Beute nach Einsammeln entfernen (v1)
             if (d.Items.Count == 0) _drops.Remove(dropId);
@@ -878,7 +880,7 @@ namespace Drasatia.Sim.Combat
         {
             foreach (var a in u.AurasInternal.ToList())
             {
-                if (a.Spec.Type == EffectType.Periodic)
+                if (a.Spec.Type == EffectType.Dot)
                 {
                     a.TickAccumulator += dt;
                     // Periodic damage ticks once per full second. For example, dt 2.5 gives two

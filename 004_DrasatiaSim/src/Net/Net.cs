@@ -175,7 +175,7 @@ public static class Replication
                 var type = (EffectType)r.Byte();
                 float amount = r.Float(), remaining = r.Float(), value = r.Float();
                 string? skillId = r.Str();
-                auras.Add(new Aura(new EffectSpec(type, amount, remaining, School.Physical), 0f, skillId, value) { Remaining = remaining });
+                auras.Add(new Aura(new EffectSpec(type, amount, remaining, School.Physical), 0, skillId, value) { Remaining = remaining });
             }
             // Every listed unit is marked as seen up front; the two skip paths below decide for
             // themselves whether it stays marked.
