@@ -248,7 +248,7 @@ namespace Drasatia.Data
                 if (!IdPattern.IsMatch(kv.Key) || !PaletteMaterials.Contains(kv.Key))
                     o.Ctx.Err(kv.Value, "palette: \"" + kv.Key + "\" ist kein Materialname ("
                         + string.Join(", ", PaletteMaterials) + ")");
-                else if (kv.Value.Kind != JsonKind.String || !Rgb.TryParse(kv.Value.String, ref c))
+                else if (kv.Value.Kind != JsonKind.String || !Rgb.TryParse(kv.Value.String, out c))
                     o.Ctx.Err(kv.Value, "palette." + kv.Key + ": Farbe als \"#rrggbb\" erwartet");
                 else
                     pal[kv.Key] = c;
@@ -447,7 +447,7 @@ namespace Drasatia.Data
                 string sk = lo2.Has("skin") ? lo2.Str("skin", true) : null;
                 if (sk != null)
                 {
-                    if (Rgb.TryParse(sk, ref c)) skin = c;
+                    if (Rgb.TryParse(sk, out c)) skin = c;
                     else ctx.Err(lk, "Gegner \"" + id + "\": skin \"#rrggbb\"");
                 }
                 if (model == null && !lo2.Has("race")) ctx.Err(lk, "Gegner \"" + id + "\": \"race\" oder \"model\" angeben");
@@ -569,7 +569,7 @@ namespace Drasatia.Data
                     string sk = l.Has("skin") ? l.Str("skin", true) : null;
                     if (sk != null)
                     {
-                        if (Rgb.TryParse(sk, ref c)) skin = c;
+                        if (Rgb.TryParse(sk, out c)) skin = c;
                         else ctx.Err(lk, "NPC \"" + id + "\": skin \"#rrggbb\"");
                     }
                     look = new CreatureLook(
@@ -719,7 +719,7 @@ namespace Drasatia.Data
                 if (id == null) continue;
                 string color = o.Str("color", true);
                 Rgb col = new Rgb();
-                if (color != null && !Rgb.TryParse(color, ref col)) ctx.Err(n, "Rarität \"" + id + "\": color \"#rrggbb\"");
+                if (color != null && !Rgb.TryParse(color, out col)) ctx.Err(n, "Rarität \"" + id + "\": color \"#rrggbb\"");
                 int min = 0, max = 0;
                 JsonNode af = o.Raw("affixes");
                 // affixes is [min, max] with 0 ≤ min ≤ max ≤ 6; on a shape error both stay 0.
@@ -757,7 +757,7 @@ namespace Drasatia.Data
                     string a = o.Str("color", true);
                     // A color that is present but not valid as #rrggbb is reported and leaves
                     // albedo null.
-                    if (a != null && Rgb.TryParse(a, ref col)) albedo = col;
+                    if (a != null && Rgb.TryParse(a, out col)) albedo = col;
                     else ctx.Err(n, "Gegenstand \"" + id + "\": color \"#rrggbb\"");
                 }
                 bases.Add(new ItemBaseDef(id, o.Text("name", true), slot, armorMin, armorMax, dmgMin, dmgMax,

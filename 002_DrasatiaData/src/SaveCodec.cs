@@ -122,15 +122,15 @@ namespace Drasatia.Data
                         // A skill is accepted only if it belongs to the saved class or the saved
                         // race. A rank for the other class's skills rejects the whole save, even
                         // if the ID exists.
-                        if (!db.TrySkill(kv.Key, ref sd) || (sd.ClassId != cls.Id && sd.RaceId != race.Id))
+                        if (!db.TrySkill(kv.Key, out sd) || (sd.ClassId != cls.Id && sd.RaceId != race.Id))
                             throw new SaveException($"Fertigkeit \"{kv.Key}\" passt nicht zum Charakter");
                         if (kv.Value.Kind != JsonKind.Number) throw new SaveException("Rang muss eine Zahl sein");
                         raw[kv.Key] = (int)kv.Value.Number;
                     }
                 }
                 sheet = CharacterSheet.Restore(name, race, cls, gender == "m" ? Gender.Male : Gender.Female,
-                    level: Int(o, "level"), xp: Long(o, "xp"), alloc: alloc,
-                    unspentAttr: Int(o, "unspentAttributePoints"), unspentSkill: Int(o, "unspentSkillPoints"),
+                    level: Int(o, "level"), xp: Long(o, "xp"), allocated: alloc,
+                    unspentAttributePoints: Int(o, "unspentAttributePoints"), unspentSkillPoints: Int(o, "unspentSkillPoints"),
                     skillRanks: raw);
             }
             catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
@@ -202,7 +202,7 @@ namespace Drasatia.Data
                     // stay in place. Any other entry must be an active skill of the saved class,
                     // so race skills are not allowed here.
                     if (node.Kind == JsonKind.Null) result.Hotbar.Add(null);
-                    else if (node.Kind == JsonKind.String && db.TrySkill(node.String, ref hotbarSkill) && hotbarSkill.ClassId == cls.Id && hotbarSkill.Kind == SkillKind.Active)
+                    else if (node.Kind == JsonKind.String && db.TrySkill(node.String, out hotbarSkill) && hotbarSkill.ClassId == cls.Id && hotbarSkill.Kind == SkillKind.Active)
                         result.Hotbar.Add(node.String);
                     else throw new SaveException("Hotbar enthält eine fremde Fertigkeit");
                 }
@@ -218,7 +218,7 @@ namespace Drasatia.Data
                     // Unknown waystone IDs are dropped without an error, unlike skills and items.
                     // This lets a save outlive a waystone that was removed from the content.
                     // Non-string entries still reject the save.
-                    if (db.TryWaystone(node.String, ref waystone))
+                    if (db.TryWaystone(node.String, out waystone))
                         result.Waystones.Add(node.String);
                 }
             }

@@ -207,7 +207,7 @@ public sealed class CoopHost : IDisposable
     {
         _b.LootMode = mode;
         Broadcast(CoopProtocol.Begin(Msg.LootMode).Byte((byte)mode).ToArray());
-        Chat?.Invoke("", mode == LootMode.OwnerFirst ? "Beute wird jetzt reihum verteilt." : "Beute ist jetzt frei für alle.");
+        Chat?.Invoke("", mode == LootMode.RoundRobin ? "Beute wird jetzt reihum verteilt." : "Beute ist jetzt frei für alle.");
     }
 
     private void Reject(int conn, string reason) { Send(conn, CoopProtocol.Begin(Msg.Reject).Str(reason)); Log?.Invoke("Abgelehnt: " + reason); }
@@ -361,11 +361,11 @@ public sealed class CoopClient : IDisposable
                     {
                         // Aufgehobene oder verfallene Beute verschwindet auch aus der Kopie
                         // (neue Beute kommt als eigene Drop-Nachricht).
-                        if (ev.Kind == EventKind.PickUp || ev.Kind == EventKind.LootExpired) Replica.RemoveDrop((int)Math.Round(ev.Amount));
+                        if (ev.Kind == EventKind.LootPicked || ev.Kind == EventKind.LootExpired) Replica.RemoveDrop((int)Math.Round(ev.Amount));
                         // Der Skill hat Erfolg: die Abklingzeit läuft ab jetzt
                         if (ev.Kind == EventKind.SkillUsed && ev.SourceId == LocalUnitId) Replica.MarkUsed(Replica.Get(LocalUnitId), ev.SkillId);
                         // Erfahrung für diesen Spieler
-                        if (ev.Kind == EventKind.Xp && ev.TargetId == LocalUnitId) XpGained?.Invoke((long)Math.Round(ev.Amount));
+                        if (ev.Kind == EventKind.XpGained && ev.TargetId == LocalUnitId) XpGained?.Invoke((long)Math.Round(ev.Amount));
                         // Die Kopie zeigt das Ereignis nur an
                         Replica.Inject(ev);
                     }

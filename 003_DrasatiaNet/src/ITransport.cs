@@ -4,24 +4,42 @@ using System.Linq;
 
 namespace Drasatia.Net;
 
+public enum NetEventKind { Connected, Disconnected, Data }
+
 /// <summary>Ein empfangenes Paket oder ein Verbindungswechsel.</summary>
 public readonly struct NetEvent
 {
     public NetEventKind Kind { get; }
-    public int Conn { get; }
-    public byte[] Data { get; }
+    /// <summary>
+    /// On the server the ID starts at 1 and is never reused within one transport.
+    /// </summary>
+    public int Conn { get; }          // auf dem Server die Client-ID, auf dem Client immer 0
+    /// <summary>
+    /// A Data event may carry an empty array when a zero-length frame arrives.
+    /// </summary>
+    public byte[] Data { get; }       // bei Kind == Data, sonst null
     public NetEvent(NetEventKind kind, int conn, byte[] data = null) { Kind = kind; Conn = conn; Data = data; }
 }
 
-/// <summary>Zuverlässiger, geordneter Nachrichtenkanal (→ spec/coop.md).</summary>
+/// <summary>
+/// Zuverlässiger, geordneter Nachrichtenkanal (→ spec/coop.md). Auf dem Server identifiziert
+/// <see cref="NetEvent.Conn"/> die Verbindung; auf dem Client gibt es ausschließlich Verbindung 0.
+/// </summary>
 public interface ITransport : IDisposable
 {
     bool IsServer { get; }
-    bool IsConnected { get; }
+    /// <summary>
+    /// On the server this stays true until Dispose, even with no clients connected.
+    /// </summary>
+    bool IsConnected { get; }               // Client: Verbindung zum Server steht; Server: bis Dispose true
+    /// <summary>
+    /// Silently does nothing if the connection is unknown or already dropped.
+    /// </summary>
     void Send(int conn, byte[] data);
     IReadOnlyCollection<int> Connections { get; }
+    /// <summary>Liefert aufgelaufene Ereignisse an den Handler (Main-Thread) aus.</summary>
     void Poll(Action<NetEvent> handler);
-    /// <summary>Einen Mitspieler aus der Verbindung nehmen.</summary>
+    /// <summary>Einen Mitspieler aus der Verbindung nehmen (nur Server).</summary>
     void Kick(int conn);
 }
 

@@ -68,8 +68,8 @@ namespace Drasatia.Net
             var t = new TcpTransport(false);
             var c = new TcpClient { NoDelay = true };                 // Aktionen sind klein & häufig
             // The connect task is abandoned after the timeout; the client is disposed either way
-            // before throwing.
-            if (!c.ConnectAsync(host, port).Wait(timeoutMs) || !c.Connected)
+            // before throwing. A refused connect ends the same way (WaitAny does not throw).
+            if (Task.WaitAny(new Task[] { c.ConnectAsync(host, port) }, timeoutMs) < 0 || !c.Connected)
             {
                 c.Dispose();
                 throw new IOException($"Keine Verbindung zu {host}:{port}");
