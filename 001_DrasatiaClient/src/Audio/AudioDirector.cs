@@ -103,7 +103,7 @@ namespace Drasatia.Client.Audio
         {
             switch (e.Kind)
             {
-                case EventKind.Hit:
+                case EventKind.Damage:
                     // The 0.04 s gate is global, not per target, so hits on two different units
                     // inside that window also collapse to one sound.
                     if (Time.time - _lastHit < 0.04f) break; // a single swing can multi-hit: one voice, not a chorus
@@ -111,13 +111,13 @@ namespace Drasatia.Client.Audio
                     Play(HitClip(e.School), dst != null ? dst.transform.position : (Vector3?)null,
                          e.Crit ? 1f : 0.75f, e.Crit ? 0.9f : 1f);
                     break;
-                case EventKind.CastStart:
-                case EventKind.CastDone:
+                case EventKind.SkillUsed:
+                case EventKind.AttackUsed:
                     if (src == null) break;
-                    // Only CastStart can read as magic; CastDone always plays "swing". A skill
-                    // counts as magic if its damage scales with Matk or it heals.
-                    bool magic = e.Kind == EventKind.CastStart && _world.Db.TrySkill(e.SkillId, out var sk) &&
-                                 (sk.Combat.Damage?.Scale == ScaleKind.Matk || sk.Combat.Heal != null);
+                    // Only SkillUsed can read as magic; AttackUsed always plays "swing". A skill
+                    // counts as magic if its damage scales with Spell or it heals.
+                    bool magic = e.Kind == EventKind.SkillUsed && _world.Db.TrySkill(e.SkillId, out var sk) &&
+                                 (sk.Combat.Damage?.Scale == ScaleKind.Spell || sk.Combat.Heal != null);
                     Play(magic ? "cast" : "swing", src.transform.position, 0.6f);
                     break;
                 case EventKind.Death:
@@ -125,10 +125,7 @@ namespace Drasatia.Client.Audio
                         dst == _world.Player ? 1f : 0.5f, dst == _world.Player ? 0.8f : 1.2f);
                     break;
                 case EventKind.LevelUp: Play("level_up"); break;
-                case EventKind.Gold: Play("coin", volume: 0.7f); break;
-                case EventKind.Status:
-                    if (e.StatusId == StatusBook.Silence) Play("hit_shadow", src != null ? src.transform.position : (Vector3?)null, 1f, 0.7f);
-                    break;
+                case EventKind.LootPicked: Play("coin", volume: 0.7f); break;
             }
         }
 
@@ -144,10 +141,10 @@ namespace Drasatia.Client.Audio
             if (q == null) { _questSeen.Remove(id); return; }
             // A quest first seen already Completed plays only the done chime, never accept; a
             // repeat status gives no sound.
-            if (!seen && q.Status != QuestStatus.Completed) Play("quest_accept");
+            if (!seen && q.Status != QuestStatus.Ready) Play("quest_accept");
             else if (q.Status == QuestStatus.Active && prev != QuestStatus.Active)
                 Play("quest_accept", volume: 0.8f, pitch: 1.25f); // a new stage is a soft ding
-            else if (q.Status == QuestStatus.Completed && prev != QuestStatus.Completed) Play("quest_done");
+            else if (q.Status == QuestStatus.Ready && prev != QuestStatus.Ready) Play("quest_done");
             _questSeen[id] = q.Status;
         }
     }

@@ -100,11 +100,11 @@ namespace Drasatia.Client.CharacterCreation
             var root = (RectTransform)canvas.transform;
 
             // ---------------- links: Auswahl ----------------
-            Anchor(Label(root, "E V E R D I E", 44, UiKit.Text, FontStyle.Bold, TextAnchor.MiddleCenter).rectTransform, new Vector2(0.30f, 0.90f), new Vector2(0.70f, 0.98f));
-            Anchor(Label(root, "Wähle, wer du warst, bevor du zum ersten Mal starbst.", 18, UiKit.TextDim, FontStyle.Italic, TextAnchor.MiddleCenter).rectTransform,
+            UiKit.Anchor(Label(root, "E V E R D I E", 44, UiKit.Text, FontStyle.Bold, TextAnchor.MiddleCenter).rectTransform, new Vector2(0.30f, 0.90f), new Vector2(0.70f, 0.98f));
+            UiKit.Anchor(Label(root, "Wähle, wer du warst, bevor du zum ersten Mal starbst.", 18, UiKit.TextDim, FontStyle.Italic, TextAnchor.MiddleCenter).rectTransform,
                 new Vector2(0.25f, 0.86f), new Vector2(0.75f, 0.90f));
 
-            var left = Anchor(PanelBox("Left", root).rectTransform, new Vector2(0.015f, 0.04f), new Vector2(0.27f, 0.86f));
+            var left = UiKit.Anchor(PanelBox("Left", root).rectTransform, new Vector2(0.015f, 0.04f), new Vector2(0.27f, 0.86f));
             Column(left, 16, 6);
 
             Heading(left, "Volk");
@@ -148,7 +148,7 @@ namespace Drasatia.Client.CharacterCreation
 
             Heading(left, "Größe");
             // The height scale is limited to 0.94–1.06, with 1 as the start value.
-            _height = UiKit.Slider(left, 0.94f, 1.06f, 1f, v => _draft.SetAppearance(_draft.Appearance.With(heightScale: v)));
+            _height = UiKit.Slider(left, 0.94f, 1.06f, 1f, v => _draft.SetAppearance(_draft.Appearance.With(height: v)));
 
             Heading(left, "Hautton");
             var toneRow = Row(left, "Tones", 4, 30);
@@ -179,7 +179,7 @@ namespace Drasatia.Client.CharacterCreation
             _nameError = Label(left, "", 14, UiKit.Danger, FontStyle.Normal, TextAnchor.UpperLeft, 22);
 
             // ---------------- rechts: Steckbrief ----------------
-            var right = Anchor(PanelBox("Right", root).rectTransform, new Vector2(0.73f, 0.04f), new Vector2(0.985f, 0.86f));
+            var right = UiKit.Anchor(PanelBox("Right", root).rectTransform, new Vector2(0.73f, 0.04f), new Vector2(0.985f, 0.86f));
             Column(right, 18, 8);
             _info = Label(right, "", 16, UiKit.Text, FontStyle.Normal, TextAnchor.UpperLeft, 330);
             Heading(right, "Startwerte");
@@ -187,7 +187,7 @@ namespace Drasatia.Client.CharacterCreation
             _create = TextButton(right, "Charakter erschaffen", OnCreate, 19);
             _create.gameObject.AddComponent<LayoutElement>().preferredHeight = 52;
 
-            Anchor(Label(root, "Linke Maustaste ziehen: Figur drehen", 14, UiKit.TextDim, FontStyle.Italic, TextAnchor.MiddleCenter).rectTransform,
+            UiKit.Anchor(Label(root, "Linke Maustaste ziehen: Figur drehen", 14, UiKit.TextDim, FontStyle.Italic, TextAnchor.MiddleCenter).rectTransform,
                 new Vector2(0.35f, 0.01f), new Vector2(0.65f, 0.05f));
         }
 

@@ -91,7 +91,7 @@ namespace Drasatia.Client.Characters
                         mainHand = def.Weapon;
                     // A bow equipped in the weapon slot also clears the main hand, so the class's
                     // default main-hand weapon is not shown alongside the bow.
-                    if (def.Weapon == "bow" && slot == ItemSlot.Weapon) mainHand = null;
+                    if (def.Weapon == "bow" && slot == ItemSlot.MainHand) mainHand = null;
                 }
             }
             return (gear, palette, mainHand, offHand);

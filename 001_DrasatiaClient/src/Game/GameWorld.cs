@@ -210,17 +210,17 @@ namespace Drasatia.Client.Game
         private void OnQuestChanged(string questId)
         {
             var q = Quests.Get(questId);
-            if (q == null || Player == null || q.Status == QuestStatus.TurnedIn) return;
+            if (q == null || Player == null || q.Status == QuestStatus.Done) return;
             Vector3 head = Player.transform.position + Vector3.up * (Player.Height + .8f);
             for (int i = 0; i < q.Def.Objectives.Count; i++)
             {
                 var o = q.Def.Objectives[i];
                 if (q.Progress[i] <= 0 || o.Count <= 1 || q.Progress[i] > o.Count) continue;
-                if (o.Kind == ObjectiveKind.Kill || o.Kind == ObjectiveKind.Gather)
+                if (o.Kind == ObjectiveKind.Kill || o.Kind == ObjectiveKind.Collect)
                     FloatingText?.Invoke(head, $"{o.Label.De}: {q.Progress[i]}/{o.Count}",
                         new Color(1f, .92f, .6f), .75f);
             }
-            if (q.Status == QuestStatus.ReadyToTurnIn)
+            if (q.Status == QuestStatus.Ready)
                 Banner?.Invoke(q.Def.Name.De + " – bereit zur Abgabe bei " + Db.Npc(q.Def.TurnInId).Name.De);
         }
 
@@ -281,7 +281,7 @@ namespace Drasatia.Client.Game
 
         public void GearChanged()
         {
-            Battle.RefreshPlayerStats(Player.Unit, refill: false);
+            Battle.RefreshPlayerStats(Player.Unit, fill: false);
             RefreshPlayerLook();
             GameSession.SaveNow(Player.transform.position);
             // In der Gruppe geht der neue Bogen oder Stab über den Sheet-Austausch
@@ -477,7 +477,7 @@ namespace Drasatia.Client.Game
                 spawn = UnitView.ToWorld(_coop.Spawn);      // wo der Host einen freien Flecken sieht
                 unit = Battle.SpawnReplica(_coop.LocalUnitId, sheet, null, 0, sheet.Level,
                     ToVec(spawn));
-                Battle.RefreshPlayerStats(unit, refill: true);  // Modell-Raten, voll
+                Battle.RefreshPlayerStats(unit, fill: true);  // Modell-Raten, voll
             }
             else unit = Battle.SpawnPlayer(sheet, ToVec(spawn));
 
@@ -587,7 +587,7 @@ namespace Drasatia.Client.Game
                     Vector3? go = v.Brain.Destination.HasValue ? UnitView.ToWorld(v.Brain.Destination.Value) : (Vector3?)null;
                     v.Steer(go, dt);
                     var tgt = Battle.Get(v.Unit.TargetId);
-                    if (tgt != null && v.Brain.State == BrainState.Attacking) v.Face(UnitView.ToWorld(tgt.Position));
+                    if (tgt != null && v.Brain.State == BrainState.Attack) v.Face(UnitView.ToWorld(tgt.Position));
                 }
 
             if (_coop != null && Player != null && !Player.Unit.IsDead)
@@ -636,8 +636,8 @@ namespace Drasatia.Client.Game
                 // views for summons, so they get a brain.
                 if (ServerMode)
                 {
-                    if (e.Kind == EventKind.Died) OnDeath(e, ViewOf(e.TargetId));
-                    else if (e.Kind == EventKind.SummonAppeared)
+                    if (e.Kind == EventKind.Death) OnDeath(e, ViewOf(e.TargetId));
+                    else if (e.Kind == EventKind.Spawned)
                     {
                         var m = Battle.Get(e.TargetId);
                         if (m != null && m.OwnerId != 0 && !_views.ContainsKey(m.Id))
@@ -658,7 +658,7 @@ namespace Drasatia.Client.Game
                         OnSkillUsed(e, src, dst);
                         break;
 
-                    case EventKind.Attack:
+                    case EventKind.AttackUsed:
                         if (src == null) break;
                         src.Face(UnitView.ToWorld(e.Position));
                         src.PlayAction(catalog.FindClip(src.Unit.Creature.Look.AttackClip), 1.3f);
@@ -691,19 +691,19 @@ namespace Drasatia.Client.Game
                         });
                         break;
 
-                    case EventKind.Healed:
+                    case EventKind.Heal:
                         if (dst != null && FloatingText != null)
                             FloatingText(dst.transform.position + Vector3.up * dst.Height, "+" + Mathf.RoundToInt(e.Amount), new Color(.4f, 1f, .45f), 1f);
                         break;
 
-                    case EventKind.Missed:
-                    case EventKind.Dodged:
+                    case EventKind.Miss:
+                    case EventKind.Dodge:
                         if (dst != null && FloatingText != null)
                             FloatingText(dst.transform.position + Vector3.up * dst.Height,
-                                e.Kind == EventKind.Missed ? "Verfehlt" : "Ausgewichen", new Color(.75f, .75f, .75f), .8f);
+                                e.Kind == EventKind.Miss ? "Verfehlt" : "Ausgewichen", new Color(.75f, .75f, .75f), .8f);
                         break;
 
-                    case EventKind.DamageAverted:
+                    case EventKind.Absorbed:
                         if (dst != null && FloatingText != null)
                             FloatingText(dst.transform.position + Vector3.up * dst.Height, "Absorbiert", new Color(.6f, .85f, 1f), .8f);
                         break;
@@ -733,16 +733,16 @@ namespace Drasatia.Client.Game
                             break;
                         }
 
-                    case EventKind.Died:
+                    case EventKind.Death:
                         OnDeath(e, dst);
                         break;
 
-                    case EventKind.TauntUsed:
+                    case EventKind.Yell:
                         if (src != null) FloatingText?.Invoke(src.transform.position + Vector3.up * (src.Height + .8f), e.SkillId, new Color(1f, .45f, .35f), 1.1f);
                         Banner?.Invoke((src?.Unit.Name) + ": „" + e.SkillId + "“");
                         break;
 
-                    case EventKind.DropSpawned:
+                    case EventKind.LootDropped:
                         {
                             // For drop events, Amount carries the drop id.
                             var d0 = Battle.GetDrop(Mathf.RoundToInt(e.Amount));
@@ -751,8 +751,8 @@ namespace Drasatia.Client.Game
                             _loot[d0.Id] = lv0;
                             break;
                         }
-                    case EventKind.DropTaken:
-                    case EventKind.DropExpired:
+                    case EventKind.LootPicked:
+                    case EventKind.LootExpired:
                         int dropId = Mathf.RoundToInt(e.Amount);
                         // The loot view is removed only when the drop is really gone from Battle.
                         if (Battle.GetDrop(dropId) == null && _loot.TryGetValue(dropId, out var lootView))
@@ -760,12 +760,12 @@ namespace Drasatia.Client.Game
                             _loot.Remove(dropId);
                             if (lootView != null) UnityEngine.Object.Destroy(lootView.gameObject);
                         }
-                        if (e.Kind == EventKind.DropTaken && Player != null && e.SourceId == playerId)
+                        if (e.Kind == EventKind.LootPicked && Player != null && e.SourceId == playerId)
                             FloatingText?.Invoke(Player.transform.position + Vector3.up * (Player.Height + .6f),
                                 "Beute aufgehoben", new Color(1f, .85f, .4f), .8f);
                         break;
 
-                    case EventKind.SummonAppeared:
+                    case EventKind.Spawned:
                         var m = Battle.Get(e.TargetId);
                         if (m != null && m.OwnerId != 0 && !_views.ContainsKey(m.Id))
                         {
@@ -799,24 +799,24 @@ namespace Drasatia.Client.Game
             var (clip, secs) = SkillVisuals.ClipFor(skill, vis);
             var target = UnitView.ToWorld(e.Position);
             if (dst != null && dst != src) src.Face(dst.transform.position);
-            else if (skill.Target == SkillTarget.GroundArea) src.Face(target);
+            else if (skill.Target == SkillTarget.Ground) src.Face(target);
             src.PlayAction(catalog.FindClip(clip), secs);
 
             // Die Farbe kommt aus der Schule der Fertigkeit.
             Drasatia.Sim.School school = SkillVisuals.SchoolOf(skill);
             Color col = SkillVisuals.ColorOf(school);
             var c = skill.Combat;
-            bool hex = c.Damage?.Scale == ScaleKind.Magic || c.Heal != null;
+            bool hex = c.Damage?.Scale == ScaleKind.Spell || c.Heal != null;
             Vector3 casterHand = src.transform.position + Vector3.up * src.Height * 0.75f
                                + src.transform.forward * 0.4f;
             if (hex) SchoolFx.CastGlow(casterHand, school);
             // Magische Sofort-Treffer bekommen eine leuchtende Kugel, Geschosse fliegen
             // in der Farbe ihrer Schule.
-            if (school == Drasatia.Sim.School.Magic && dst != null && c.ProjectileSpeed <= 0f)
+            if (school == Drasatia.Sim.School.Arcane && dst != null && c.ProjectileSpeed <= 0f)
                 SchoolFx.Bolt(casterHand, dst.transform.position + Vector3.up * dst.Height * 0.6f, col, 0.18f);
             else if (c.ProjectileSpeed > 0f && dst != null)
                 Fx.Projectile(casterHand, dst.transform.position + Vector3.up * dst.Height * 0.6f, col, c.ProjectileSpeed);
-            if (skill.Target == SkillTarget.AreaAroundCaster)
+            if (skill.Target == SkillTarget.Area)
             {
                 Fx.Ring(src.transform.position, col, c.Radius, .6f);
                 SchoolFx.Impact(src.transform.position + Vector3.up * .8f, school, 1.3f);
@@ -826,13 +826,13 @@ namespace Drasatia.Client.Game
                 src.transform.position, casterHand,
                 dst != null ? dst.transform.position : target,
                 c.Radius, dst != null ? dst.Height : 1.8f);
-            if (skill.Target == SkillTarget.GroundArea && !signature)
+            if (skill.Target == SkillTarget.Ground && !signature)
                 After(.3f, () => SchoolFx.GroundBlast(target, school, Mathf.Max(1f, c.Radius)));
-            if (skill.Target == SkillTarget.Self || skill.Target == SkillTarget.AllyTarget)
+            if (skill.Target == SkillTarget.Self || skill.Target == SkillTarget.Ally)
             {
                 Vector3 holder = (dst ?? src).transform.position;
                 if (c.Heal != null)
-                    SchoolFx.Impact(holder + Vector3.up * .8f, Drasatia.Sim.School.Healing, 1.2f);
+                    SchoolFx.Impact(holder + Vector3.up * .8f, Drasatia.Sim.School.Holy, 1.2f);
                 else
                     Fx.Burst(holder + Vector3.up, col, 24, 2f, .12f, .8f);
                 Fx.Ring(holder, col, 1.2f, .5f);
@@ -1045,7 +1045,7 @@ namespace Drasatia.Client.Game
             // actually changed.
             if (Sheet.Level != before)
             {
-                Battle.RefreshPlayerStats(Player.Unit, refill: false);
+                Battle.RefreshPlayerStats(Player.Unit, fill: false);
                 GameSession.SaveNow(Player.transform.position);
             }
         }
@@ -1065,7 +1065,7 @@ namespace Drasatia.Client.Game
         {
             // Unser eigener Einwand (Wiederaufladung, Mangel) ist vor Ort schon sichtbar.
             if (Player != null && r != Drasatia.Sim.Combat.CastResult.Cooldown
-                && r != Drasatia.Sim.Combat.CastResult.NotEnough)
+                && r != Drasatia.Sim.Combat.CastResult.NotEnoughResource)
                 FloatingText?.Invoke(Player.transform.position + Vector3.up * (Player.Height + .5f),
                     "Nicht möglich", new Color(.8f, .8f, .8f), .7f);
         }

@@ -258,11 +258,11 @@ namespace Drasatia.Client.Game
             // point instead.
             _pendingPoint = _world.Player.transform.position + _world.Player.transform.forward * 4f;
             var mouse = Mouse.current;
-            if (def.Target == SkillTarget.GroundAoE && mouse != null &&
+            if (def.Target == SkillTarget.Ground && mouse != null &&
                 GroundPoint(mouse.position.ReadValue(), out var ground))
                 _pendingPoint = ground;
             // ohne gültiges Ziel wird der nächste Gegner in Reichweite genommen
-            if (def.Target == SkillTarget.Ally && _world.Battle.Get(_pendingTarget) == null)
+            if (def.Target == SkillTarget.Enemy && _world.Battle.Get(_pendingTarget) == null)
             {
                 var enemy = NearestEnemy(def.Combat.Range + 2f);
                 if (enemy != null) { Me.TargetId = enemy.Id; _pendingTarget = enemy.Id; }

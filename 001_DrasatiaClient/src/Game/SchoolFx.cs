@@ -170,7 +170,7 @@ public static class SchoolFx
         Color c = SkillVisuals.ColorOf(school);
         switch (school)
         {
-            case School.Pyro: // embers + dark smoke
+            case School.Fire: // embers + dark smoke
                 // Counts and most sizes scale with scale. A scale below about 0.05 truncates the
                 // counts to 0.
                 Emit(pos, new Spec { count = (int)(22 * scale), speed = 2.2f * scale, size = 0.35f * scale, life = 0.6f, gravity = -0.6f, radius = 0.2f * scale, a = new Color(1, 0.85f, 0.3f), b = new Color(1, 0.3f, 0.05f), additive = true });
@@ -179,15 +179,15 @@ public static class SchoolFx
                 Emit(pos + Vector3.up * 0.3f, new Spec { count = (int)(8 * scale), speed = 0.8f, size = 0.6f * scale, life = 1.1f, gravity = -0.15f, radius = 0.25f * scale, a = new Color(0.15f, 0.12f, 0.1f, 0.6f), b = new Color(0.25f, 0.2f, 0.18f, 0.4f), additive = false });
                 Flash(pos, c, 5 * scale, 3f);
                 break;
-            case School.Cryo: // ice shards + pale vapor
+            case School.Frost: // ice shards + pale vapor
                 Emit(pos, new Spec { count = (int)(18 * scale), speed = 4f * scale, size = 0.12f, life = 0.45f, gravity = 0.8f, radius = 0.15f, a = new Color(0.85f, 0.95f, 1), b = c, additive = true, stretch = true });
                 Emit(pos, new Spec { count = (int)(10 * scale), speed = 0.6f, size = 0.45f * scale, life = 0.8f, gravity = 0f, radius = 0.3f * scale, a = new Color(0.7f, 0.85f, 1, 0.5f), b = new Color(0.9f, 0.95f, 1, 0.3f), additive = false });
                 break;
-            case School.Arc: // crackle
+            case School.Lightning: // crackle
                 Emit(pos, new Spec { count = (int)(16 * scale), speed = 6f * scale, size = 0.08f, life = 0.25f, gravity = 0f, radius = 0.1f, a = Color.white, b = c, additive = true, stretch = true });
                 Flash(pos, c, 7 * scale, 5f, 0.15f);
                 break;
-            case School.Light: // golden rise
+            case School.Holy: // golden rise
                 // Starts 0.6 below the hit and emits upward, so the gold rises through the target.
                 Emit(pos - Vector3.up * 0.6f, new Spec { count = (int)(24 * scale), speed = 3f, size = 0.25f, life = 0.8f, gravity = -0.3f, radius = 0.35f * scale, a = new Color(1, 0.95f, 0.7f), b = c, additive = true, upward = true });
                 Flash(pos, c, 5, 3f, 0.35f);
@@ -196,7 +196,7 @@ public static class SchoolFx
                 Emit(pos, new Spec { count = (int)(16 * scale), speed = 1.4f * scale, size = 0.5f * scale, life = 0.8f, gravity = -0.1f, radius = 0.35f * scale, a = new Color(0.15f, 0.05f, 0.2f, 0.75f), b = new Color(0.35f, 0.12f, 0.5f, 0.6f), additive = false });
                 Emit(pos, new Spec { count = (int)(10 * scale), speed = 2f, size = 0.15f, life = 0.5f, gravity = 0f, radius = 0.2f, a = c, b = new Color(0.8f, 0.4f, 1), additive = true });
                 break;
-            case School.Toxin: // a green drift
+            case School.Nature: // a green drift
                 Emit(pos, new Spec { count = (int)(14 * scale), speed = 2.2f, size = 0.16f, life = 0.7f, gravity = 1.2f, radius = 0.2f, a = new Color(0.5f, 1, 0.3f), b = new Color(0.2f, 0.6f, 0.1f), additive = true });
                 break;
             // Physical, Arcane and any unlisted school fall through to here.
@@ -217,7 +217,7 @@ public static class SchoolFx
         // particles. Shadow is the only school that is not additive, so its dark colour stays
         // visible.
         Emit(pos, new Spec { count = (int)(30 + radius * 10), speed = radius * 1.4f, size = 0.3f, life = 0.7f,
-            gravity = school == School.Pyro ? -0.4f : 0.5f, radius = radius * 0.6f, a = Color.Lerp(c, Color.white, 0.4f), b = c,
+            gravity = school == School.Fire ? -0.4f : 0.5f, radius = radius * 0.6f, a = Color.Lerp(c, Color.white, 0.4f), b = c,
             additive = school != School.Shadow, upward = true });
         // Four secondary impacts at 0.7 scale, scattered within 70% of the radius.
         for (int i = 0; i < 4; i++)

@@ -28,7 +28,7 @@ public static class SignatureFx
                 {
                     // The radius is floored at 2. At that floor the blast radius is 2.6 and the
                     // outer ring is 3.6.
-                    SchoolFx.GroundBlast(center, School.Pyro, Mathf.Max(2f, radius) * 1.3f);
+                    SchoolFx.GroundBlast(center, School.Fire, Mathf.Max(2f, radius) * 1.3f);
                     Fx.Ring(center, new Color(1f, 0.7f, 0.3f), Mathf.Max(2f, radius) * 1.8f, 0.6f);
                     SchoolFx.Burst(center + Vector3.up * 0.5f, 26, 1.2f, 1.1f, 2f, -0.25f, 1.2f, new Color(0.18f, 0.14f, 0.12f, 0.7f), new Color(0.3f, 0.25f, 0.2f, 0.5f), additive: false);
                     SchoolFx.Flash(center + Vector3.up * 2f, new Color(1f, 0.55f, 0.2f), 16, 8, 0.6f);

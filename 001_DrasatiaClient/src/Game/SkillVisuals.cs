@@ -15,8 +15,8 @@ public static class SkillVisuals
         // Skill-specific overrides win over the class-based choice below.
         if (skill.Id == "raise_bones") return ("Summon_Raise", 1.3f);
         if (skill.Id == "whirling_steel") return ("Sword_Regular_C", 1.4f);
-        // Only Area and Cone count as AoE here. Ground-targeted skills matter only for the ranger.
-        bool aoe = skill.Target == SkillTarget.Area || skill.Target == SkillTarget.Cone;
+        // Only Area counts as AoE here. Ground-targeted skills matter only for the ranger.
+        bool aoe = skill.Target == SkillTarget.Area;
         switch (classId)
         {
             case "bladesmaster": return aoe ? ("Shield_OneShot", 1.2f) : ("Sword_Attack", 1.7f);
@@ -32,13 +32,13 @@ public static class SkillVisuals
     /// </summary>
     public static Color ColorOf(School s) => s switch
     {
-        School.Pyro => new Color(1f, 0.45f, 0.12f),
-        School.Cryo => new Color(0.45f, 0.75f, 1f),
-        School.Arc => new Color(0.55f, 0.9f, 1f),
+        School.Fire => new Color(1f, 0.45f, 0.12f),
+        School.Frost => new Color(0.45f, 0.75f, 1f),
+        School.Lightning => new Color(0.55f, 0.9f, 1f),
         School.Arcane => new Color(0.75f, 0.45f, 1f),
-        School.Light => new Color(1f, 0.85f, 0.45f),
+        School.Holy => new Color(1f, 0.85f, 0.45f),
         School.Shadow => new Color(0.55f, 0.25f, 0.85f),
-        School.Toxin => new Color(0.45f, 0.9f, 0.3f),
+        School.Nature => new Color(0.45f, 0.9f, 0.3f),
         _ => new Color(0.95f, 0.9f, 0.8f),
     };
 
@@ -48,7 +48,7 @@ public static class SkillVisuals
         // Damage wins over Heal, a heal counts as Light, then the first effect's school is used.
         // With none of these the skill is Physical.
         if (s.Combat.Damage != null) return s.Combat.Damage.School;
-        if (s.Combat.Heal != null) return School.Light;
+        if (s.Combat.Heal != null) return School.Holy;
         return s.Combat.Effects.Count > 0 ? s.Combat.Effects[0].School : School.Physical;
     }
 }

@@ -287,8 +287,8 @@ namespace Drasatia.Client.Net
 
         /// <summary>Wer die Beute nehmen darf.</summary>
         public LootMode LootMode
-            => IsHost ? (GameWorld.Instance != null ? GameWorld.Instance.Battle.LootMode : LootMode.FreeForAll)
-                      : (Client != null ? Client.LootMode : LootMode.FreeForAll);
+            => IsHost ? (GameWorld.Instance != null ? GameWorld.Instance.Battle.LootMode : LootMode.Free)
+                      : (Client != null ? Client.LootMode : LootMode.Free);
 
         /// <summary>Nur der Host stellt ein, darf also auf den Knopf.</summary>
         public void ToggleLootMode()
@@ -296,7 +296,7 @@ namespace Drasatia.Client.Net
             if (!IsHost) return;
             // Flips between the two modes; the host applies it, clients learn it through
             // Client.LootMode.
-            Host.SetLootMode(LootMode == LootMode.FreeForAll ? LootMode.RoundRobin : LootMode.FreeForAll);
+            Host.SetLootMode(LootMode == LootMode.Free ? LootMode.RoundRobin : LootMode.Free);
         }
 
         public void Publish(float dt, IReadOnlyList<CombatEvent> events) => Host?.Publish(dt, events);

@@ -145,7 +145,7 @@ namespace Drasatia.Client.UI
             var head = UiKit.Anchor(UiKit.Rect("Head", box), new Vector2(0, 0.9f), new Vector2(1, 1), new Vector2(18, 0), new Vector2(-18, -8));
             _tradeGold = UiKit.Label(head, "", 20, Gold, FontStyle.Bold, TextAnchor.MiddleLeft, -1);
             UiKit.Anchor(_tradeGold.rectTransform, Vector2.zero, Vector2.one, default, default);
-            UiKit.Anchor(UiKit.TextButton(head, "Schließen", CloseTrade).transform, new Vector2(0.82f, 0.10f), new Vector2(1, 0.9f), default, default);
+            UiKit.Anchor((RectTransform)UiKit.TextButton(head, "Schließen", CloseTrade).transform, new Vector2(0.82f, 0.10f), new Vector2(1, 0.9f), default, default);
 
             _stockList = ListBox("Stock", new Vector2(0, 0.14f), new Vector2(0.5f, 0.9f), "Ware (Klick = kaufen)");
             _bagList = ListBox("Bag", new Vector2(0.5f, 0.14f), new Vector2(1, 0.9f), "Deine Tasche (Klick = verkaufen)");
@@ -165,7 +165,7 @@ namespace Drasatia.Client.UI
             _trainHead = UiKit.Label(head, "", 20, Gold, FontStyle.Bold, TextAnchor.MiddleLeft, -1);
             UiKit.Anchor(_trainHead.rectTransform, Vector2.zero, Vector2.one, default, default);
             _trainHead.supportRichText = true;
-            UiKit.Anchor(UiKit.TextButton(head, "Zurück", CloseTrain).transform, new Vector2(0.78f, 0.10f), new Vector2(1, 0.9f), default, default);
+            UiKit.Anchor((RectTransform)UiKit.TextButton(head, "Zurück", CloseTrain).transform, new Vector2(0.78f, 0.10f), new Vector2(1, 0.9f), default, default);
 
             var list = UiKit.Anchor(UiKit.Rect("List", box), new Vector2(0, 0.20f), new Vector2(1, 0.9f), new Vector2(18, 8), new Vector2(-18, -4));
             var g = list.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -191,7 +191,7 @@ namespace Drasatia.Client.UI
             var head = UiKit.Anchor(UiKit.Rect("Head", box), new Vector2(0, 0.9f), new Vector2(1, 1), new Vector2(18, 0), new Vector2(-18, -8));
             _bankHead = UiKit.Label(head, "", 20, Gold, FontStyle.Bold, TextAnchor.MiddleLeft, -1);
             UiKit.Anchor(_bankHead.rectTransform, Vector2.zero, Vector2.one, default, default);
-            UiKit.Anchor(UiKit.TextButton(head, "Zurück", CloseBank).transform, new Vector2(0.82f, 0.10f), new Vector2(1, 0.9f), default, default);
+            UiKit.Anchor((RectTransform)UiKit.TextButton(head, "Zurück", CloseBank).transform, new Vector2(0.82f, 0.10f), new Vector2(1, 0.9f), default, default);
 
             RectTransform ListBox(string name, Vector2 min, Vector2 max, string title)
             {
@@ -229,7 +229,7 @@ namespace Drasatia.Client.UI
             _travelHead = UiKit.Label(head, "", 20, Gold, FontStyle.Bold, TextAnchor.MiddleLeft, -1);
             UiKit.Anchor(_travelHead.rectTransform, Vector2.zero, Vector2.one, default, default);
             _travelHead.supportRichText = true;
-            UiKit.Anchor(UiKit.TextButton(head, "Schließen", CloseTravel).transform, new Vector2(0.75f, 0.10f), new Vector2(1, 0.9f), default, default);
+            UiKit.Anchor((RectTransform)UiKit.TextButton(head, "Schließen", CloseTravel).transform, new Vector2(0.75f, 0.10f), new Vector2(1, 0.9f), default, default);
 
             var list = UiKit.Anchor(UiKit.Rect("List", box), new Vector2(0, 0.16f), new Vector2(1, 0.9f), new Vector2(18, 8), new Vector2(-18, -4));
             var g = list.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -279,7 +279,7 @@ namespace Drasatia.Client.UI
                 {
                     var r = _world.TravelTo(id);
                     // Any failure other than short gold gets one general message.
-                    if (r != Travel.Result.Arrived) _travelInfo.text = r == Travel.Result.NotEnoughGold ? "Nicht genug Gold." : "Das geht gerade nicht.";
+                    if (r != Travel.Result.Ok) _travelInfo.text = r == Travel.Result.NotEnoughGold ? "Nicht genug Gold." : "Das geht gerade nicht.";
                 });
                 b.gameObject.AddComponent<LayoutElement>().preferredHeight = 34;
                 var t = b.GetComponentInChildren<Text>();
@@ -406,9 +406,9 @@ namespace Drasatia.Client.UI
                     long cost = Rules.TrainCost(sk.RequiredLevel);
                     string why = can switch
                     {
-                        Battle.TrainResult.NeedsLevel => $"<color=#c06a5a>ab Stufe {sk.RequiredLevel}</color>",
-                        Battle.TrainResult.NeedsSkill => "<color=#c06a5a>erst " + string.Join(", ", sk.Requires.Where(q => me.RankOf(q) == 0).Select(q => _world.Db.Skill(q).Name.De)) + "</color>",
-                        Battle.TrainResult.NeedsGold => "<color=#c06a5a>zu wenig Gold</color>",
+                        Battle.TrainResult.TooLow => $"<color=#c06a5a>ab Stufe {sk.RequiredLevel}</color>",
+                        Battle.TrainResult.MissingRequirement => "<color=#c06a5a>erst " + string.Join(", ", sk.Requires.Where(q => me.RankOf(q) == 0).Select(q => _world.Db.Skill(q).Name.De)) + "</color>",
+                        Battle.TrainResult.NotEnoughGold => "<color=#c06a5a>zu wenig Gold</color>",
                         _ => "",
                     };
 
@@ -637,7 +637,7 @@ namespace Drasatia.Client.UI
                         ShowDialog();
                     });
                 }
-                else if (state.Status == QuestStatus.Complete && def.TurnInId == npc.Id)
+                else if (state.Status == QuestStatus.Ready && def.TurnInId == npc.Id)
                 {
                     _dialogText.text = $"<b>{def.Name.De}</b>\n\n{def.Complete.De}\n\n{RewardLine(def)}";
                     AddButton(_dialogButtons, "Abschließen", () =>
@@ -749,7 +749,7 @@ namespace Drasatia.Client.UI
             foreach (var q in _world.Quests.Active.Take(5))
             {
                 sb.Append("<b><color=#ffd040>").Append(q.Def.Name.De).Append("</color></b>\n");
-                if (q.Status == QuestStatus.Complete)
+                if (q.Status == QuestStatus.Ready)
                 {
                     // A finished quest names the NPC to return to instead of its objectives.
                     sb.Append("<color=#8fd07a>  Abgabe bei ").Append(_world.Db.Npc(q.Def.TurnInId).Name.De).Append("</color>\n");
@@ -809,7 +809,7 @@ namespace Drasatia.Client.UI
             foreach (var q in quests)
             {
                 string id = q.Def.Id;
-                var b = AddButton(_logButtons, (q.Status == QuestStatus.Complete ? "√ " : "") + q.Def.Name.De, () =>
+                var b = AddButton(_logButtons, (q.Status == QuestStatus.Ready ? "√ " : "") + q.Def.Name.De, () =>
                 {
                     _logSelected = id;
                     ShowLog();
