@@ -10,14 +10,7 @@ namespace Drasatia.Tests;
 
 public class CoopTests
 {
-    static readonly ContentDb Db = ContentLoader.LoadDirectory(ContentDir());
-
-    static string ContentDir()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d!.FullName, "Drasatia.sln"))) d = d.Parent;
-        return Path.Combine(d.FullName, "001_DrasatiaClient", "StreamingAssets", "Content");
-    }
+    static readonly ContentDb Db = Shipped.Db;
 
     static SavedCharacter Hero(string name)
     {
