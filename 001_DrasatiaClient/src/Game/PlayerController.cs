@@ -130,8 +130,8 @@ namespace Drasatia.Client.Game
                     // animation and Mount see the speed.
                     if (ag.hasPath) ag.ResetPath();
                     dir.Normalize();
-                    ag.Move(dir * Me.MoveSpeed * Time.deltaTime);
-                    ag.velocity = dir * Me.MoveSpeed;
+                    ag.Move(dir * Me.MoveSpeed * _world.Player.SpeedFactor * Time.deltaTime);
+                    ag.velocity = dir * Me.MoveSpeed * _world.Player.SpeedFactor;
                     _world.Player.transform.rotation = Quaternion.Slerp(
                         _world.Player.transform.rotation,
                         Quaternion.LookRotation(dir), 15f * Time.deltaTime);
