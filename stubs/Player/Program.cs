@@ -2,7 +2,7 @@
 // [RuntimeInitializeOnLoadMethod] methods, the first scene, then frames in real time until
 // Application.Quit or the end of standard input (with -server it keeps running). Standard input
 // is the player's keyboard, mouse and screen, one line at a time:
-//   key K · hold K S · click TEXT · type TEXT · wait S · screen · quit
+//   key K · hold K S · click TEXT · type TEXT · slide V · wait S · screen · quit
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -107,6 +107,7 @@ namespace Drasatia.Player
                         return;
                     case "click": Click(arg); return;
                     case "type": Type(arg); return;
+                    case "slide": Slide(arg); return;
                     case "screen": PrintScreen(); return;
                     case "quit": Application.Quit(); return;
                     default: Console.WriteLine("? unknown command: " + line); return;
@@ -142,6 +143,15 @@ namespace Drasatia.Player
             field.ActivateInputField();
             field.text = text;
             field.DeactivateInputField();
+            Settle();
+        }
+
+        // Drags the only visible slider to the value V.
+        static void Slide(string v)
+        {
+            var sliders = UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.None).Where(x => x.isActiveAndEnabled && x.interactable).ToArray();
+            if (sliders.Length != 1 || !float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) { Console.WriteLine($"? slide V: {v} ({sliders.Length} sliders visible)"); return; }
+            sliders[0].value = f;
             Settle();
         }
 

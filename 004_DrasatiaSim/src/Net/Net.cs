@@ -209,7 +209,7 @@ public static class Replication
             unit.Hp = hp;
             unit.MaxResource = maxRes;
             unit.ResourceValue = res;
-            unit.TargetId = target;
+            if (id != localId) unit.TargetId = target; // das eigene Ziel wählt der Spieler (Tab), der Host kennt es nicht
             unit.IsDead = dead;
             unit.Rank = rank;
             unit.Trait = trait;
