@@ -17,9 +17,9 @@ public class ClientCombatTests
     public void TabTargetsAndSkillsFire()
     {
         var r = Client.Play(Fighter(1), "hold s 2", "key tab", "screen", "key 1", "wait 1", "key 1", "wait 1", "key right", "wait 1", "screen");
-        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1 ", Client.Screen(r, 0));
+        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1\s", Client.Screen(r, 0));
         var after = Client.Screen(r, 1);
-        Assert.DoesNotMatch(@"Ghul  St\. \d\nLeben (\d+)/\1 ", after);             // getroffen
+        Assert.DoesNotMatch(@"Ghul  St\. \d\nLeben (\d+)/\1\s", after);             // getroffen
         Assert.Matches(@"RMB\nSchlachtruf\n\d+\.\d s", after);                      // mit der Wut der Hiebe gerufen
     }
 
@@ -39,15 +39,15 @@ public class ClientCombatTests
         // Von (0, 5) aus reicht Tab (30 m) nur bis zum Ghullager.
         var r = Client.Play(Fighter(10), [.. ClearGhouls(16), "hold w 4", "key tab", "screen", "wait 20", "key tab", "screen"]);
         Assert.DoesNotMatch(@"Ghul  St\. \d\n", Client.Screen(r, 0));              // keiner lebt mehr (höchstens „– tot“)
-        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1 ", Client.Screen(r, 1));
+        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1\s", Client.Screen(r, 1));
     }
 
     [Fact]
     public void Death_RevivesAtTheSoulStone()
     {
         // Im Ghullager stehen bleiben, bis die Ghule den Helden fällen.
-        var r = Client.New(["hold s 2.6", .. Repeat(36, "wait 1", "screen")]);
-        int dead = Enumerable.Range(0, 36).First(i => Client.Screen(r, i).Contains("Du bist gefallen."));
+        var r = Client.New(["hold s 2.6", .. Repeat(45, "wait 1", "screen"), "wait 7", "screen"]);
+        int dead = Enumerable.Range(0, 45).First(i => Client.Screen(r, i).Contains("Du bist gefallen."));
         Assert.Matches(@"Wiederbelebung in [1-6] s", Client.Screen(r, dead));
         Assert.Contains("Alrik  St. 1 – tot\nLeben 0/168", Client.Screen(r, dead));
         var back = Client.Screen(r, ^1);

@@ -131,7 +131,7 @@ namespace Drasatia.Client.UI
                 ResourceKind.Focus => "Fokus",
                 _ => "Energie",
             };
-            text.text = $"{u.DisplayName}  St. {u.Level}{(u.IsDead ? " – tot" : "")}\nLeben {u.Hp:0}/{u.MaxHp:0}   {resName} {u.ResourceValue:0}/{u.MaxResource:0}";
+            text.text = $"{u.DisplayName}  St. {u.Level}{(u.IsDead ? " – tot" : "")}\nLeben {u.Hp:0}/{u.MaxHp:0}" + (u.MaxResource > 0 ? $"   {resName} {u.ResourceValue:0}/{u.MaxResource:0}" : "");
             hp.rectTransform.anchorMax = new Vector2(u.MaxHp > 0 ? Mathf.Clamp01(u.Hp / u.MaxHp) : 0f, 1f);
             res.rectTransform.anchorMax = new Vector2(u.MaxResource > 0 ? Mathf.Clamp01(u.ResourceValue / u.MaxResource) : 0f, 1f);
         }
