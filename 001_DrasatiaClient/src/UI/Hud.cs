@@ -44,18 +44,7 @@ namespace Drasatia.Client.UI
 
         void Build()
         {
-            var go = new GameObject("HUD", typeof(RectTransform));
-            go.transform.SetParent(transform, false);
-            var canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceCamera;
-            canvas.worldCamera = _cam;
-            canvas.planeDistance = 0.15f;
-            canvas.sortingOrder = 4;
-            var scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
-            go.AddComponent<GraphicRaycaster>();
+            var go = UiKit.Canvas("HUD", transform, _cam, 0.15f, 4);
             _root = (RectTransform)go.transform;
 
             _banner = UiKit.Label(_root, "", 26, UiKit.Accent, FontStyle.Bold, TextAnchor.MiddleCenter);

@@ -35,18 +35,7 @@ namespace Drasatia.Client.UI
 
         void Build()
         {
-            var go = new GameObject("SkillTreeUI", typeof(RectTransform));
-            go.transform.SetParent(transform, false);
-            var canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceCamera;
-            canvas.worldCamera = Camera.main;
-            canvas.planeDistance = 0.13f;
-            canvas.sortingOrder = 6;
-            var scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
-            go.AddComponent<GraphicRaycaster>();
+            var go = UiKit.Canvas("SkillTreeUI", transform, Camera.main, 0.13f, 6);
 
             var box = UiKit.Anchor(UiKit.PanelBox("SkillTree", go.transform).rectTransform, new Vector2(0.04f, 0.08f), new Vector2(0.46f, 0.92f));
             _panel = box.gameObject;

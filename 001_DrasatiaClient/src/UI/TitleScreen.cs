@@ -15,17 +15,7 @@ namespace Drasatia.Client.UI
 
         void Start()
         {
-            var go = new GameObject("TitleUI", typeof(RectTransform));
-            go.transform.SetParent(transform, false);
-            var canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceCamera;
-            canvas.worldCamera = Camera.main;
-            canvas.planeDistance = 0.15f;
-            var scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
-            go.AddComponent<GraphicRaycaster>();
+            var go = UiKit.Canvas("TitleUI", transform, Camera.main, 0.15f, 0);
 
             var box = UiKit.Anchor(UiKit.PanelBox("Title", go.transform).rectTransform, new Vector2(0.32f, 0.1f), new Vector2(0.68f, 0.9f));
             UiKit.Column(box, 24, 8f);

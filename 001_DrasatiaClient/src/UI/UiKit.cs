@@ -39,6 +39,23 @@ namespace Drasatia.Client.UI
             return (RectTransform)go.transform;
         }
 
+        /// <summary>Eine Bildschirm-Leinwand vor der Kamera, skaliert auf 1920×1080.</summary>
+        public static GameObject Canvas(string name, Transform parent, Camera cam, float planeDistance, int sortingOrder)
+        {
+            var go = Rect(name, parent).gameObject;
+            var canvas = go.AddComponent<UnityEngine.Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.worldCamera = cam;
+            canvas.planeDistance = planeDistance;
+            canvas.sortingOrder = sortingOrder;
+            var scaler = go.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920, 1080);
+            scaler.matchWidthOrHeight = 0.5f;
+            go.AddComponent<GraphicRaycaster>();
+            return go;
+        }
+
         public static RectTransform Anchor(this RectTransform rt, Vector2 min, Vector2 max,
             Vector2 offMin = default, Vector2 offMax = default)
         {
