@@ -28,7 +28,7 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new Keyboard();
         public readonly KeyControl aKey = new KeyControl(), dKey = new KeyControl(), eKey = new KeyControl(), fKey = new KeyControl(),
-            hKey = new KeyControl(), iKey = new KeyControl(), jKey = new KeyControl(), kKey = new KeyControl(), lKey = new KeyControl(), mKey = new KeyControl(),
+            hKey = new KeyControl(), iKey = new KeyControl(), kKey = new KeyControl(), lKey = new KeyControl(), mKey = new KeyControl(),
             qKey = new KeyControl(), rKey = new KeyControl(), sKey = new KeyControl(), wKey = new KeyControl(),
             digit1Key = new KeyControl(), digit2Key = new KeyControl(), digit3Key = new KeyControl(),
             digit4Key = new KeyControl(), digit5Key = new KeyControl(), digit6Key = new KeyControl(),
