@@ -99,7 +99,7 @@ namespace Drasatia.Client.UI
             return fill;
         }
 
-        static RectTransform ListBox(RectTransform parent)
+        internal static RectTransform ListBox(RectTransform parent)
         {
             var list = UiKit.Rect("List", parent);
             var g = list.gameObject.AddComponent<VerticalLayoutGroup>();

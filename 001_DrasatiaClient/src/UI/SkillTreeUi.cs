@@ -43,12 +43,7 @@ namespace Drasatia.Client.UI
             UiKit.Heading(box, "Fertigkeiten (K)");
             _points = UiKit.Label(box, "", 15, UiKit.Text, FontStyle.Bold, TextAnchor.MiddleLeft, 24f);
             _info = UiKit.Label(box, "", 14, UiKit.TextDim, FontStyle.Normal, TextAnchor.UpperLeft, 60f);
-            _list = UiKit.Rect("List", box);
-            var g = _list.gameObject.AddComponent<VerticalLayoutGroup>();
-            g.spacing = 3;
-            g.childForceExpandHeight = false;
-            g.childControlHeight = true;
-            g.childControlWidth = true;
+            _list = Hud.ListBox(box);
             _panel.SetActive(false);
         }
 
