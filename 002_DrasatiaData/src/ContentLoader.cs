@@ -723,11 +723,10 @@ namespace Drasatia.Data
                 int min = 0, max = 0;
                 JsonNode af = o.Raw("affixes");
                 // affixes is [min, max] with 0 ≤ min ≤ max ≤ 6; on a shape error both stay 0.
-                if (af == null || af.Kind != JsonKind.Array || af.Items.Count != 2) ctx.Err(n, "Rarität \"" + id + "\": affixes [min, max]");
+                if (af == null || af.Kind != JsonKind.Array || af.Items.Count != 2 ||
+                    af.Items[0].Kind != JsonKind.Number || af.Items[1].Kind != JsonKind.Number) ctx.Err(n, "Rarität \"" + id + "\": affixes [min, max]");
                 else
                 {
-                    // Elements are not checked to be numbers here; a non-number element is read as
-                    // its Number value.
                     min = (int)af.Items[0].Number;
                     max = (int)af.Items[1].Number;
                     if (min < 0 || max < min || max > 6) ctx.Err(af, "Rarität \"" + id + "\": 0 ≤ min ≤ max ≤ 6");
@@ -833,8 +832,11 @@ namespace Drasatia.Data
                     }
                     var drops = new List<string>();
                     JsonNode dn = o.Raw("dropsFrom");
-                    if (dn != null && dn.Kind == JsonKind.Array)
-                        foreach (JsonNode d in dn.Items) if (d.Kind == JsonKind.String) drops.Add(d.String);
+                    if (dn != null && dn.Kind != JsonKind.Array) ctx.Err(dn, "Einzigartiges \"" + id + "\": \"dropsFrom\" muss eine Liste sein");
+                    else if (dn != null)
+                        foreach (JsonNode d in dn.Items)
+                            if (d.Kind == JsonKind.String) drops.Add(d.String);
+                            else ctx.Err(d, "Einzigartiges \"" + id + "\": \"dropsFrom\" enthält keine gültige ID");
                     var q = new UniqueDef(id, o.Text("name", true), o.Has("lore") ? o.Text("lore", true) : default,
                         bd, StatMap(ctx, o, "Einzigartiges \"" + id + "\""), drops, set);
                     // Pieces are counted only from uniques that name the set; every set then needs

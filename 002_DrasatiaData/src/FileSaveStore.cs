@@ -93,7 +93,7 @@ public sealed class FileSaveStore : ISaveStore
             if (File.Exists(backup))
             {
                 try { return SaveCodec.Read(File.ReadAllText(backup, System.Text.Encoding.UTF8), _db); }
-                catch (SaveException) { /* Backup auch defekt */ }
+                catch (Exception e2) when (e2 is SaveException or IOException) { /* Backup auch defekt */ }
             }
             // A missing main file with no readable backup becomes a "does not exist" error rather
             // than "unreadable".

@@ -68,13 +68,14 @@ public sealed class LoopbackHub
     private sealed class Server : ITransport
     {
         private readonly LoopbackHub _hub;
+        private bool _disposed;
         public readonly Dictionary<int, Client> Clients = new();
         public readonly Queue<NetEvent> Inbox = new();
 
         public Server(LoopbackHub hub) { _hub = hub; }
 
         public bool IsServer => true;
-        public bool IsConnected => true;
+        public bool IsConnected => !_disposed;
         public IReadOnlyCollection<int> Connections => Clients.Keys.ToList();
 
         public void Send(int conn, byte[] data)
@@ -93,7 +94,7 @@ public sealed class LoopbackHub
 
         public void Poll(Action<NetEvent> handler) { while (Inbox.Count > 0) handler(Inbox.Dequeue()); }
 
-        public void Dispose() { foreach (int c in Clients.Keys.ToList()) Kick(c); }
+        public void Dispose() { _disposed = true; foreach (int c in Clients.Keys.ToList()) Kick(c); }
     }
 
     private sealed class Client : ITransport

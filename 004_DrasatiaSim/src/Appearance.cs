@@ -57,10 +57,8 @@ namespace Drasatia.Sim
             Hair == o.Hair && HairTone == o.HairTone && Beard == o.Beard;
         public override bool Equals(object o) => o is Appearance a && Equals(a);
         /// <summary>
-        /// The hash uses height rounded down to thousandths; values equal within the tolerance can
-        /// still land on either side of a thousandth and hash differently.
+        /// The hash leaves height out, so values equal within the tolerance always hash alike.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(
-            (int)(HeightScale * 1000), SkinTone, Hair, HairTone, Beard);
+        public override int GetHashCode() => HashCode.Combine(SkinTone, Hair, HairTone, Beard);
     }
 }

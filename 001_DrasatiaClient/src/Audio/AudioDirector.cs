@@ -53,6 +53,12 @@ namespace Drasatia.Client.Audio
             }
         }
 
+        void OnDestroy()
+        {
+            // Die Aufgaben gehören der Sitzung und überdauern diese Szene.
+            if (_world is not null) _world.Quests.Changed -= OnQuest;
+        }
+
         AudioSource Loop(string clip, float volume)
         {
             var c = bank != null ? bank.Get(clip) : null;

@@ -216,8 +216,10 @@ namespace Drasatia.Client.Characters
                     for (var i = 0; i < ms.Length; i++)
                         if (ms[i] != null && ms[i].name.StartsWith("skin_"))
                         {
-                            // Each call makes a fresh copy so the shared source material is never
-                            // changed; these copies are not cached, unlike Tint.
+                            // A copy leaves the shared source material unchanged; as with Tint,
+                            // equal requests share one copy.
+                            var key = (ms[i], look.SkinTone, skinOverride);
+                            if (SkinCache.TryGetValue(key, out var cached) && cached != null) { ms[i] = cached; continue; }
                             var m = new Material(ms[i]) { name = ms[i].name };
                             if (skinOverride != null)
                                 m.SetColor("_BaseColor", (Color)new Color32(
@@ -232,7 +234,7 @@ namespace Drasatia.Client.Characters
                                 var c = ms[i].GetColor("_BaseColor");
                                 m.SetColor("_BaseColor", new Color(c.r * f.x, c.g * f.y, c.b * f.z, 1f));
                             }
-                            ms[i] = m;
+                            ms[i] = SkinCache[key] = m;
                         }
                     sr.sharedMaterials = ms;
                 }
@@ -320,6 +322,7 @@ namespace Drasatia.Client.Characters
         /// unberührt bleiben. Ein Material je Muster und Farbe (gecacht).
         /// </summary>
         private static readonly Dictionary<(Material, Rgb), Material> TintCache = new();
+        private static readonly Dictionary<(Material, int, Rgb?), Material> SkinCache = new();
 
         /// <summary>Hautton-Faktor je Eckpunkt (0 = neutral, der
         /// Standardfall).</summary>
@@ -376,7 +379,8 @@ namespace Drasatia.Client.Characters
             var go = UnityEngine.Object.Instantiate(asset, parent);
             go.name = name;
             // Animator ohne Wurzelbewegung.
-            var a = go.GetComponent<Animator>() ?? go.AddComponent<Animator>();
+            var a = go.GetComponent<Animator>();
+            if (a == null) a = go.AddComponent<Animator>();
             a.applyRootMotion = false;
             if (l.Skin.HasValue)
             {
@@ -387,9 +391,14 @@ namespace Drasatia.Client.Characters
                     for (var i = 0; i < ms.Length; i++)
                         if (ms[i] != null && ms[i].name.StartsWith("skin_"))
                         {
-                            var m = new Material(ms[i]) { name = ms[i].name };
-                            m.SetColor("_BaseColor", (Color)new Color32(
-                                l.Skin.Value.R, l.Skin.Value.G, l.Skin.Value.B, 255));
+                            // Wie bei Tint: ein Material je Muster und Farbe.
+                            if (!TintCache.TryGetValue((ms[i], l.Skin.Value), out var m) || m == null)
+                            {
+                                m = new Material(ms[i]) { name = ms[i].name };
+                                m.SetColor("_BaseColor", (Color)new Color32(
+                                    l.Skin.Value.R, l.Skin.Value.G, l.Skin.Value.B, 255));
+                                TintCache[(ms[i], l.Skin.Value)] = m;
+                            }
                             ms[i] = m;
                         }
                     r.sharedMaterials = ms;

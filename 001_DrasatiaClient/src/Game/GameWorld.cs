@@ -36,6 +36,7 @@ namespace Drasatia.Client.Game
         public IEnumerable<LootView> Loot => _loot.Values;
         private IRandom _questRng;
         private string _lookKey;
+        private CharacterSheet _sheet;
 
         public const float Step = 0.05f;
         private float _acc;
@@ -363,6 +364,9 @@ namespace Drasatia.Client.Game
         private void OnDestroy()
         {
             GameSession.Saved -= OnSaved;
+            // Charakterbogen und Aufgaben gehören der Sitzung und überdauern diese Welt.
+            if (Quests != null) Quests.Changed -= OnQuestChanged;
+            if (_sheet != null) _sheet.LeveledUp -= OnLeveledUp;
             if (_coop != null) UnwireCoopClient();
             if (Instance == this) Instance = null;
         }
@@ -491,8 +495,11 @@ namespace Drasatia.Client.Game
 
             if (cameraRig != null) cameraRig.target = Player.transform;
 
-            sheet.LeveledUp += lv => GameSession.SaveNow(Player.transform.position);
+            _sheet = sheet;
+            sheet.LeveledUp += OnLeveledUp;
         }
+
+        private void OnLeveledUp(int level) => GameSession.SaveNow(Player.transform.position);
 
         private void SpawnFrom(SpawnPoint sp)
         {

@@ -11,6 +11,7 @@ namespace Drasatia.Client.Game
         public int DropId { get; private set; }
         public Color Color { get; private set; }
         public string Label { get; private set; }
+        Material _orbMat, _beamMat;
 
         /// <summary>
         /// Builds the whole drop object: a spinning orb, a collider-free beam and a point light,
@@ -46,7 +47,7 @@ namespace Drasatia.Client.Game
             mat.SetColor("_BaseColor", color * 0.5f);
             mat.EnableKeyword("_EMISSION");
             mat.SetColor("_EmissionColor", color * 1.5f);
-            orb.GetComponent<Renderer>().sharedMaterial = mat;
+            orb.GetComponent<Renderer>().sharedMaterial = view._orbMat = mat;
             // The trigger radius is in the orb's local space and scaled by its 0.32/0.28 scale, so
             // clicks hit a sphere larger than the visible orb.
             var col = orb.GetComponent<SphereCollider>();
@@ -64,7 +65,7 @@ namespace Drasatia.Client.Game
             // unchanged.
             var beamMat = new Material(mat);
             beamMat.SetColor("_EmissionColor", color * 3f);
-            beam.GetComponent<Renderer>().sharedMaterial = beamMat;
+            beam.GetComponent<Renderer>().sharedMaterial = view._beamMat = beamMat;
             beam.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
             var light = go.AddComponent<Light>();
@@ -80,6 +81,13 @@ namespace Drasatia.Client.Game
             // Child 0 must stay the orb; Update rotates it 90 degrees per second, and adding
             // another child before it would spin the wrong object.
             transform.GetChild(0).Rotate(0f, 90f * Time.deltaTime, 0f, Space.Self);
+        }
+
+        // Die beiden Laufzeit-Materialien gehören nur diesem Beutel.
+        private void OnDestroy()
+        {
+            Destroy(_orbMat);
+            Destroy(_beamMat);
         }
     }
 }

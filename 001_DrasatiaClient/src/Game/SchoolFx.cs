@@ -90,11 +90,11 @@ public static class SchoolFx
         // The count is cast to short, so it must stay below 32768. A count of 0 emits nothing.
         var em = ps.emission; em.rateOverTime = 0; em.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)s.count) });
         var sh = ps.shape;
-        sh.shapeType = s.upward ? ParticleSystemShapeType.Circle : ParticleSystemShapeType.Sphere;
+        sh.shapeType = s.upward ? ParticleSystemShapeType.Cone : ParticleSystemShapeType.Sphere;
         // The floor of 0.05 keeps the shape from collapsing to a point when radius is 0 or
         // negative.
         sh.radius = Mathf.Max(0.05f, s.radius);
-        // Rotating the circle -90° about X aims its emission straight up instead of along the
+        // Rotating the cone -90° about X aims its emission straight up instead of along the
         // local Z axis.
         if (s.upward) sh.rotation = new Vector3(-90f, 0, 0);
         var col = ps.colorOverLifetime; col.enabled = true;

@@ -68,7 +68,7 @@ public static class SignatureFx
                         new Color(0.85f, 0.95f, 1f), new Color(0.5f, 0.8f, 1f), stretch: true, upward: true);
                 }
                 Fx.Ring(caster, new Color(0.6f, 0.85f, 1f), Mathf.Max(2f, radius) * 1.1f, 0.7f);
-                return false;
+                return true;
             }
             case "whirling_steel":
             {   // a flurry of blades around the caster
@@ -80,7 +80,7 @@ public static class SignatureFx
                 }
                 Fx.Ring(caster, new Color(1f, 0.95f, 0.8f), 2.2f, 0.35f);
                 SchoolFx.Flash(caster + Vector3.up, new Color(1f, 0.9f, 0.7f), 7, 3f, 0.25f);
-                return false;
+                return true;
             }
             case "sanctuary":
             {   // a benediction bursting from the caster: gold lifting, a dome of rings
@@ -88,7 +88,7 @@ public static class SignatureFx
                 Fx.Ring(caster, new Color(1f, 0.95f, 0.7f), Mathf.Max(2f, radius) * 0.6f, 0.9f);
                 Fx.Ring(caster, new Color(1f, 0.9f, 0.5f), Mathf.Max(3f, radius), 1.2f);
                 SchoolFx.Flash(caster + Vector3.up * 3f, new Color(1f, 0.9f, 0.6f), 14, 5, 1.4f);
-                return false;
+                return true;
             }
             case "bone_spear":
             {   // five spears arrive in a spread and drive down into the target
@@ -102,7 +102,7 @@ public static class SignatureFx
                         SchoolFx.Burst(end, 8, 3f, 0.08f, 0.35f, 0.8f, 0.1f, new Color(0.95f, 0.93f, 0.85f), new Color(0.6f, 0.58f, 0.5f), additive: false, stretch: true);
                     });
                 }
-                return false;
+                return true;
             }
             case "death_mark":
             {   // a brand of void and a wisp descending into the target
@@ -112,7 +112,7 @@ public static class SignatureFx
                 SchoolFx.Burst(at, 24, 2.0f, 0.2f, 1.0f, 0f, 0.2f, new Color(0.85f, 0.45f, 1f), Color.white);
                 Fx.Ring(target, new Color(0.6f, 0.2f, 0.9f), 1.4f, 0.8f);
                 SchoolFx.Flash(at, new Color(0.6f, 0.2f, 1f), 6, 4, 0.5f);
-                return false;
+                return true;
             }
             case "raise_bones":
             {   // bones shooting up out of the earth at the spot
@@ -120,7 +120,7 @@ public static class SignatureFx
                 SchoolFx.Burst(target, 16, 1f, 0.9f, 1.2f, -0.05f, 1f, new Color(0.35f, 0.3f, 0.25f, 0.6f), new Color(0.5f, 0.45f, 0.4f, 0.4f), additive: false);
                 SchoolFx.Burst(target, 20, 2.5f, 0.25f, 0.9f, 0f, 0.6f, new Color(0.55f, 1f, 0.6f), new Color(0.3f, 0.8f, 0.4f), upward: true);
                 Fx.Ring(target, new Color(0.6f, 0.9f, 0.6f), 2f, 0.6f);
-                return false;
+                return true;
             }
         }
         return false;

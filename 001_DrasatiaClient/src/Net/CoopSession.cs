@@ -216,7 +216,8 @@ namespace Drasatia.Client.Net
             {
                 Status = "Keine Verbindung: " + e.Message;
                 // Clears partial state so a failed connect leaves the session solo, not
-                // half-joined.
+                // half-joined; an opened connection is closed.
+                Client?.Dispose();
                 Client = null;
                 Role = CoopRole.None;
                 return false;

@@ -22,6 +22,7 @@ namespace Drasatia.Client.UI
         Text _banner, _death, _player, _target, _gold, _info;
         Image _playerHp, _playerRes, _targetHp, _targetRes;
         GameObject _targetBox, _bag;
+        Gear _gear;
         float _bannerLeft;
         readonly List<Text> _slots = new List<Text>();
         readonly List<(Text text, Vector3 pos, float age)> _floats = new List<(Text, Vector3, float)>();
@@ -39,8 +40,14 @@ namespace Drasatia.Client.UI
             _world.Banner += text => { _banner.text = text; _bannerLeft = 4f; };
             _world.FloatingText += Float;
             _world.PlayerDeathChanged += dead => _death.gameObject.SetActive(dead);
-            _world.Sheet.Gear.Changed += () => { if (_bag.activeSelf) ShowBag(); };
+            _gear = _world.Sheet.Gear;
+            _gear.Changed += OnGearChanged;
         }
+
+        void OnGearChanged() { if (_bag.activeSelf) ShowBag(); }
+
+        // Die Ausrüstung gehört der Sitzung und überdauert diese Szene.
+        void OnDestroy() { if (_gear != null) _gear.Changed -= OnGearChanged; }
 
         void Build()
         {

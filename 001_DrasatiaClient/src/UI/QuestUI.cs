@@ -32,6 +32,7 @@ namespace Drasatia.Client.UI
         Text _dialogTitle, _dialogText, _tracker, _logText;
         RectTransform _dialogButtons, _logButtons;
         NpcView _talking;
+        System.Action<string> _onQuests;
         string _shownQuest;               // null = NPC greeting
         string _logSelected;
         static readonly Color Gold = new Color(1f, 0.82f, 0.25f);
@@ -60,13 +61,19 @@ namespace Drasatia.Client.UI
             _world.DialogOpened += Open;
             // Any quest change redraws the tracker and whichever of the talk box or log is
             // showing, so marks and counts never lag.
-            _world.Quests.Changed += _ =>
+            _world.Quests.Changed += _onQuests = _ =>
             {
                 RefreshTracker();
                 if (DialogOpen) ShowDialog();
                 if (_log.activeSelf) ShowLog();
             };
             RefreshTracker();
+        }
+
+        void OnDestroy()
+        {
+            // Die Aufgaben gehören der Sitzung und überdauern diese Szene.
+            if (_world is not null) _world.Quests.Changed -= _onQuests;
         }
 
         void Build()

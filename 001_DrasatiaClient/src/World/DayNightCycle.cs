@@ -93,7 +93,9 @@ namespace Drasatia.Client.World
         {
             // Records each point and spot light's intensity as set in the scene, because the boost
             // scales that value, not the last boosted one. Lights added later are only picked up
-            // after Init runs again.
+            // after Init runs again. Lamps already boosted get their base back first.
+            foreach (var (light, baseIntensity) in _lamps)
+                if (light != null) light.intensity = baseIntensity;
             _lamps.Clear();
             foreach (var l in FindObjectsByType<Light>(FindObjectsSortMode.None))
             {
@@ -103,6 +105,9 @@ namespace Drasatia.Client.World
                 }
             }
 
+            // Die Kopien eines früheren Init werden nicht mehr gebraucht.
+            if (Application.isPlaying && _skyDayRun != null) Destroy(_skyDayRun);
+            if (Application.isPlaying && _skyDuskRun != null) Destroy(_skyDuskRun);
             _skyDayRun = skyDay != null ? (Application.isPlaying ? new Material(skyDay) : skyDay) : null;
             _skyDuskRun = skyDusk != null ? (Application.isPlaying ? new Material(skyDusk) : skyDusk) : null;
 
