@@ -5,7 +5,7 @@ using System.Linq;
 namespace Drasatia.Sim.Combat
 {
     /// <summary>
-    /// Deterministische Kampf-Simulation (§1.3). Kennt weder Zeit noch Grafik –
+    /// Deterministische Kampf-Simulation. Kennt weder Zeit noch Grafik –
     /// nur Delta-Zeiten. Eingaben sind Kommandos, Ausgaben sind Ereignisse.
     /// </summary>
     public sealed class Battle
@@ -31,9 +31,9 @@ namespace Drasatia.Sim.Combat
         public ContentDb Content => _db;
 
         // ── Beute ────────────────────────────────────────────────────────────
-        public const float LootLifetime = 120f;       // Sekunden (§3.3)
-        public const float GroupRange = 40f;          // Festwert v1 (§4.4 M2)
-        public const float LootReserveSeconds = 30f;  // Festwert v1 (§4.4 M2)
+        public const float LootLifetime = 120f;       // Sekunden
+        public const float GroupRange = 40f;
+        public const float LootReserveSeconds = 30f;
         public LootMode LootMode { get; set; }
         private int _roundRobin;
 
@@ -42,7 +42,7 @@ namespace Drasatia.Sim.Combat
 
         private int _nextDrop = 1;
         private readonly Dictionary<int, LootDrop> _drops = new();
-        public const float PickupRange = 4f;          // Festwert v1 (§4.4 B2)
+        public const float PickupRange = 4f;
 
         public IEnumerable<LootDrop> Drops => _drops.Values;
         public LootDrop GetDrop(int id) => _drops.TryGetValue(id, out var d) ? d : null;
@@ -176,7 +176,7 @@ namespace Drasatia.Sim.Combat
         }
 
         /// <summary>
-        /// Hebt eine Normal-Kreatur auf einen höheren Rang (§3.3/§5).
+        /// Hebt eine Normal-Kreatur auf einen höheren Rang.
         /// Nur Normale werden hochgestuft – Wächter (IsBoss) lassen sich nicht verändern.
         /// </summary>
         public bool Promote(Unit u, EliteRank rank, EliteTrait trait = EliteTrait.None)
@@ -184,7 +184,7 @@ namespace Drasatia.Sim.Combat
             // Only unowned, non-player creatures can be promoted, so summons and players always
             // stay Normal.
             if (u?.Creature == null || u.IsPlayer || u.OwnerId != 0) return false;
-            if (u.Creature.IsBoss) return false;               // Wächter (§3.3)
+            if (u.Creature.IsBoss) return false;               // Wächter
             if (rank == EliteRank.Normal) return false;
 
             u.Rank = rank;
@@ -195,7 +195,7 @@ namespace Drasatia.Sim.Combat
             // ends with MaxHp × HpFactor × 1.4.
             u.MaxHp *= Elites.HpFactor(rank);
             u.DamageFactor *= Elites.DamageFactor(rank);
-            // v1: genau EIN Leitmotiv je Champion (§3.3).
+            // Genau EIN Leitmotiv je Champion.
             switch (u.Trait)
             {
                 case EliteTrait.Swift:   u.BaseMoveSpeed *= 1.35f; break;
@@ -209,7 +209,7 @@ namespace Drasatia.Sim.Combat
         }
 
         /// <summary>
-        /// Würfelt, ob die Kreatur mit einem höheren Rang auftritt (§3.3).
+        /// Würfelt, ob die Kreatur mit einem höheren Rang auftritt.
         /// Gibt den gewürfelten Rang zurück. Deterministisch über den Battle-RNG.
         /// </summary>
         public EliteRank MaybePromote(Unit u)
@@ -221,7 +221,7 @@ namespace Drasatia.Sim.Combat
             return rank;
         }
 
-        /// <summary>Datenblatt eines Spielers nach Level/Gear/Skill-Änderung neu berechnen (§1.4).</summary>
+        /// <summary>Datenblatt eines Spielers nach Level/Gear/Skill-Änderung neu berechnen.</summary>
         public void RefreshPlayerStats(Unit u, bool fill = false)
         {
             var s = u.Sheet;
@@ -237,7 +237,7 @@ namespace Drasatia.Sim.Combat
             u.CritChance = d.CritChance + PassiveSum(u, PassiveStat.CritChance);
             u.DodgeChance = d.DodgeChance;
 
-            // Neue Fähigkeiten automatisch lernen, sobald Level/Voraussetzung stimmen (v1: ohne Trainer)
+            // Neue Fähigkeiten automatisch lernen, sobald Level/Voraussetzung stimmen (ohne Trainer)
             foreach (var sk in _db.Skills)
                 if ((sk.ClassId == s.Class.Id || sk.RaceId == s.Race.Id) && !Rules.NeedsTrainer(sk) &&
                     sk.RequiredLevel <= s.Level && u.RankOf(sk.Id) == 0)
@@ -260,17 +260,17 @@ namespace Drasatia.Sim.Combat
             u.ResourceValue = Math.Min(u.ResourceValue, u.MaxResource);
         }
 
-        /// <summary>Verteilt einen Fähigkeitenpunkt in den Baum (§5.3). Liefert true bei Erfolg.</summary>
+        /// <summary>Verteilt einen Fähigkeitenpunkt in den Baum. Liefert true bei Erfolg.</summary>
         public bool TryRankUp(Unit u, string skillId)
         {
             if (!u.IsPlayer || !_db.TrySkill(skillId, out var sk)) return false;
-            if (sk.ClassId != u.Sheet.Class.Id) return false;              // v1: nur eigene Klasse erlernbar
+            if (sk.ClassId != u.Sheet.Class.Id) return false;              // nur eigene Klasse erlernbar
             if (sk.RequiredLevel > u.Level) return false;
             int cur = u.RankOf(skillId);
             if (cur >= sk.MaxRank) return false;
             // Trainer skills cannot take their first rank through points. Only Train can set rank
             // 1.
-            if (cur == 0 && Rules.NeedsTrainer(sk)) return false;           // erster Rang nur beim Trainer (§5.2)
+            if (cur == 0 && Rules.NeedsTrainer(sk)) return false;           // erster Rang nur beim Trainer
             foreach (var req in sk.Requires)
                 if (u.RankOf(req) == 0) return false;
             // The point is spent only after every other check has passed. A refused rank-up
@@ -293,7 +293,7 @@ namespace Drasatia.Sim.Combat
             if (u.Resource != ResourceKind.Rage) u.ResourceValue = u.MaxResource;
         }
 
-        /// <summary>Trainer bieten nur die lernbaren Fähigkeiten ihrer Klasse an (§5.2, §5.3).</summary>
+        /// <summary>Trainer bieten nur die lernbaren Fähigkeiten ihrer Klasse an.</summary>
         public TrainResult CanTrain(Unit u, string skillId, NpcDef trainer = null)
         {
             if (u == null || !u.IsPlayer || !_db.TrySkill(skillId, out var sk)) return TrainResult.Unknown;
@@ -335,7 +335,7 @@ namespace Drasatia.Sim.Combat
             return list;
         }
 
-        /// <summary>Umverteilung: alle Klassenpunkte zurück gegen Goldgebühr (§5.3).</summary>
+        /// <summary>Umverteilung: alle Klassenpunkte zurück gegen Goldgebühr.</summary>
         public bool Respec(Unit u)
         {
             if (u == null || !u.IsPlayer || InCombat(u)) return false;
@@ -351,7 +351,7 @@ namespace Drasatia.Sim.Combat
             return true;
         }
 
-        /// <summary>Summe der passiven Skill-Punkte eines bestimmten Effekttyps (§5.4).</summary>
+        /// <summary>Summe der passiven Skill-Punkte eines bestimmten Effekttyps.</summary>
         private float PassiveSum(Unit u, PassiveStat stat)
         {
             float sum = 0f;
@@ -427,7 +427,7 @@ namespace Drasatia.Sim.Combat
             Emit(new CombatEvent(EventKind.SkillUsed, u.Id, target?.Id ?? 0, 0, false,
                  School.Physical, skillId,
                  skill.Target == SkillTarget.Ground ? point : target?.Position ?? u.Position));
-            // Jede SCHÄDIGENDE Aktion bricht die Tarnung (§5.4).
+            // Jede SCHÄDIGENDE Aktion bricht die Tarnung.
             if (combat.Damage != null || combat.Effects.Any(e => !e.IsBeneficial))
                 BreakStealth(u);
 
@@ -489,7 +489,7 @@ namespace Drasatia.Sim.Combat
                         ApplyAura(t, e, u, skillId, rank);
             }
 
-            // Beschwörung (§3.4.3): lebt für die angegebene Dauer und übernimmt das Ziel des Beschwörers
+            // Beschwörung: lebt für die angegebene Dauer und übernimmt das Ziel des Beschwörers
             if (combat.Summon != null)
             {
                 // Without a ground point, the summon appears offset from the caster instead of on
@@ -506,10 +506,10 @@ namespace Drasatia.Sim.Combat
                                         Vec3.DistanceXZ(o.Position, center) <= radius)
                             .OrderBy(o => Vec3.DistanceXZ(o.Position, center));
 
-        /// <summary>Stufenabhängiger Multiplikator einer Fähigkeit (§5.3).</summary>
+        /// <summary>Stufenabhängiger Multiplikator einer Fähigkeit.</summary>
         private float RankLevel(Unit u, int rank) => (1f + 0.12f * (u.Level - 1)) * (1f + 0.15f * (Math.Max(1, rank) - 1));
 
-        /// <summary>Skalierung einer Fähigkeit nach Nahkampf/Fernkampf/Magie (§5.5). Kreaturen mit 1.0.</summary>
+        /// <summary>Skalierung einer Fähigkeit nach Nahkampf/Fernkampf/Magie. Kreaturen mit 1.0.</summary>
         private float Scale(Unit u, ScaleKind s)
         {
             if (!u.IsPlayer) return 1f;
@@ -590,7 +590,7 @@ namespace Drasatia.Sim.Combat
             // Damage is rounded and never drops below 1 before shields, so every landed hit does
             // something.
             amount = Math.Max(1, MathF.Round(amount));
-            // Absorptionsschild absorbiert zuerst (§3.10)
+            // Absorptionsschild absorbiert zuerst
             foreach (var shield in dst.AurasInternal.Where(a => a.Spec.Type == EffectType.Absorb).ToList())
             {
                 float take = Math.Min(shield.Value, amount);
@@ -681,7 +681,7 @@ namespace Drasatia.Sim.Combat
             // Every unit targeting the dead one loses that target.
             foreach (var u in _units.Values) if (u.TargetId == dead.Id) u.TargetId = 0;
 
-            // Spieler und beschworene Kreaturen geben nichts her (§3.2, §3.3)
+            // Spieler und beschworene Kreaturen geben nichts her
             if (dead.Creature == null || dead.OwnerId != 0) return;
 
             // XP und Beute nur, wenn Spieler beteiligt waren
@@ -714,10 +714,10 @@ namespace Drasatia.Sim.Combat
             => Emit(new CombatEvent(EventKind.Yell, u.Id, 0, 0, false, School.Physical, text, u.Position));
 
         /// <summary>Wird beim Tod einer Kreatur für jeden beteiligten Spieler ausgelöst (Spieler, Kreatur).
-        /// Gedacht für Chat-/Log-Hooks im Client (§3.4).</summary>
+        /// Gedacht für Chat-/Log-Hooks im Client.</summary>
         public event Action<Unit, Unit> KillCredit;
 
-        /// <summary>Gibt einem Spieler XP und behandelt Aufstiege (§4.4 M2). Liefert die Anzahl der Aufstiege.</summary>
+        /// <summary>Gibt einem Spieler XP und behandelt Aufstiege. Liefert die Anzahl der Aufstiege.</summary>
         public int GrantXp(Unit p, long xp, int sourceId = 0, Vec3 at = default)
         {
             if (p == null || !p.IsPlayer || xp <= 0) return 0;
@@ -734,7 +734,7 @@ namespace Drasatia.Sim.Combat
             return levels;
         }
 
-        // ── Beute (§3.3) ────────────────────────────────────────────────────
+        // ── Beute ───────────────────────────────────────────────────────────
         private void DropLoot(Unit dead, IReadOnlyList<Unit> group)
         {
             var cat = _db.Items;
@@ -752,7 +752,7 @@ namespace Drasatia.Sim.Combat
             if (_rng.Next() < GoldDropChance)
                 drop.Gold = (long)System.Math.Round((2f + _rng.Next() * 4f) * dead.Level);
 
-            // Rarität: veränderte Kreaturen garantieren einen Gegenstand (§3.3).
+            // Rarität: veränderte Kreaturen garantieren einen Gegenstand.
             var rarity = Elites.LootRarity(dead.Rank);
             // An elite rarity guarantees an item. Otherwise an item drops only on the
             // ItemDropChance roll.
@@ -761,11 +761,11 @@ namespace Drasatia.Sim.Combat
             else if (cat.Bases.Count > 0 && _rng.Next() < ItemDropChance)
                 drop.Items.Add(ItemGenerator.Roll(cat, dead.Level, _rng, null, null));
 
-            // Veränderte Kreaturen: mehr Gold (§3.3).
+            // Veränderte Kreaturen: mehr Gold.
             if (dead.Rank != EliteRank.Normal)
                 drop.Gold = (long)System.Math.Round(drop.Gold * 2f + dead.Level * 3);
 
-            // Wächter liefern eines ihrer Uniques (§5.2).
+            // Wächter liefern eines ihrer Uniques.
             var uniques = dead.Creature.IsBoss && dead.OwnerId == 0
                 ? cat.UniquesFrom(dead.Creature.Id).ToList() : null;
             if (uniques != null && uniques.Count > 0)
@@ -778,7 +778,7 @@ namespace Drasatia.Sim.Combat
             Emit(new CombatEvent(EventKind.LootDropped, dead.Id, 0, drop.Id, false, School.Physical, null, drop.Position));
         }
 
-        /// <summary>Spieler sammelt Beute ein (§4.4 B2).</summary>
+        /// <summary>Spieler sammelt Beute ein.</summary>
         public bool PickUp(int playerId, int dropId)
         {
             var p = Get(playerId);
@@ -795,14 +795,14 @@ namespace Drasatia.Sim.Combat
                 if (p.Sheet.Gear.AddToBag(it)) { d.Items.Remove(it); moved = true; }
             if (!moved) return false;
 
-            // leere Beute nach Einsammeln entfernen (v1)
+            // leere Beute nach Einsammeln entfernen
             if (d.Items.Count == 0) _drops.Remove(dropId);
 
             Emit(new CombatEvent(EventKind.LootPicked, p.Id, p.Id, dropId, false, School.Physical, null, d.Position));
             return true;
         }
 
-        // ── Revival (§4.3 Tod) ──────────────────────────────────────────────
+        // ── Revival ─────────────────────────────────────────────────────────
 
         /// <summary>Spieler an einem Ort mit einem Anteil seiner Lebenspunkte wiederbeleben.</summary>
         public void Revive(Unit u, Vec3 position, float hpFraction)
@@ -846,7 +846,7 @@ namespace Drasatia.Sim.Combat
                 return;
             }
 
-            // Beute verfällt nach 120 s (§3.3)
+            // Beute verfällt nach 120 s
             foreach (var d in _drops.Values.Where(d => d.ExpiresAt <= Time).ToList())
             {
                 _drops.Remove(d.Id);
@@ -867,7 +867,7 @@ namespace Drasatia.Sim.Combat
                 if (u.IsDead) continue;
                 Regenerate(u, dt);
 
-                // beschworene Einheiten verschwinden nach Ablauf (§3.4.3)
+                // beschworene Einheiten verschwinden nach Ablauf
                 if (u.Lifetime > 0)
                 {
                     u.Lifetime -= dt;
