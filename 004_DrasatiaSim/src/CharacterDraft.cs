@@ -83,7 +83,7 @@ namespace Drasatia.Sim
             // the table.
             int Pick(int n) => Math.Min(n - 1, (int)(rng.Next() * n));
             Appearance = new Appearance(
-                0.94f + (1.06f - 0.94f) * rng.Next(),
+                Appearance.MinHeight + (Appearance.MaxHeight - Appearance.MinHeight) * rng.Next(),
                 Pick(Appearance.SkinTones),
                 Pick(Appearance.HairStyles),
                 Pick(Appearance.HairTones),

@@ -50,7 +50,7 @@ namespace Drasatia.Sim
         /// <summary>
         /// Tops up to half of the next level's need but never lowers an existing larger pool.
         /// </summary>
-        public void Rest() => RestedXp = Math.Max(RestedXp, (long)Math.Round(XpToNext * 0.5));
+        public void Rest() => RestedXp = Math.Max(RestedXp, (long)Math.Round(XpToNext * Rules.RestedFraction));
 
         /// <summary>Zieht die ausgeruhten XP vom Rest-Budget ab und liefert den Zusatz.</summary>
         public long TakeRestedBonus(long killXp)
@@ -78,7 +78,7 @@ namespace Drasatia.Sim
         /// plus spent points and gear.
         /// </summary>
         public AttributeSet Attributes =>
-            AttributeSet.All(10) + Race.Bonus + Class.StartBonus
+            AttributeSet.All(Rules.BaseAttribute) + Race.Bonus + Class.StartBonus
             + AttributeSet.Zero.Add(Class.Primary, Level - 1) + Allocated + Gear.Attributes;
 
         public DerivedStats Derived
@@ -100,7 +100,7 @@ namespace Drasatia.Sim
 
         public long XpToNext => Rules.XpToNext(Level);
 
-        public bool IsMaxLevel => Level >= 50;
+        public bool IsMaxLevel => Level >= Rules.LevelCap;
 
         /// <summary>Gewährt XP und liefert die Anzahl erreichter Stufen. Gesammelte
         /// Reste reichen für mehrere Stufen. Auf Stufe 50 läuft die XP-Leiste nicht
@@ -121,8 +121,8 @@ namespace Drasatia.Sim
                 Xp -= XpToNext;
                 Level++;
                 gained++;
-                UnspentAttributePoints += 2;
-                UnspentSkillPoints += 1;
+                UnspentAttributePoints += Rules.FreeAttributePointsPerLevel;
+                UnspentSkillPoints += Rules.SkillPointsPerLevel;
                 LeveledUp?.Invoke(Level);
             }
 
@@ -170,14 +170,14 @@ namespace Drasatia.Sim
             {
                 throw new InvalidOperationException($"Fertigkeitsränge passen nicht zu Level {level}");
             }
-            if (level < 1 || level > 50) throw new ArgumentOutOfRangeException(nameof(level));
-            if (xp < 0 || (level < 50 && xp >= Rules.XpToNext(level)))
+            if (level < 1 || level > Rules.LevelCap) throw new ArgumentOutOfRangeException(nameof(level));
+            if (xp < 0 || (level < Rules.LevelCap && xp >= Rules.XpToNext(level)))
             {
                 throw new ArgumentOutOfRangeException(nameof(xp));
             }
             // Spent plus unspent attribute points must equal 2 per level above 1; for example
             // level 5 needs 8.
-            int expected = (level - 1) * 2;
+            int expected = (level - 1) * Rules.FreeAttributePointsPerLevel;
             if (allocated.Sum + unspentAttributePoints != expected ||
                 unspentAttributePoints < 0 || allocated.Str < 0 || allocated.Sta < 0 || allocated.Agi < 0 ||
                 allocated.Dex < 0 || allocated.Int < 0 || allocated.Wis < 0)

@@ -44,5 +44,5 @@ public sealed class ClassDef
     }
 
     /// <summary>Der Stat-Zuwachs der Berufung auf Stufe 1: fünf im Hauptstat und zwei in Ausdauer.</summary>
-    public AttributeSet StartBonus => AttributeSet.Zero.Add(Primary, 5).Add(Attr.Sta, 2);
+    public AttributeSet StartBonus => AttributeSet.Zero.Add(Primary, Rules.ClassPrimaryBonus).Add(Attr.Sta, Rules.ClassStaBonus);
 }

@@ -251,7 +251,7 @@ public static class ItemGenerator
         var b = baseId is not null ? cat.Base(baseId) : cat.Bases[(int)(rng.Next() * cat.Bases.Count) % cat.Bases.Count];
         // Level jitter is -2..+2 around the requested level, clamped to 1..50. Level 10 gives
         // 8..12, and level 1 gives 1..3.
-        int lvl = Math.Max(1, Math.Min(50, level + (int)Math.Round(rng.Next() * 4 - 2)));
+        int lvl = Math.Max(1, Math.Min(Rules.LevelCap, level + (int)Math.Round(rng.Next() * 4 - 2)));
         // Raw values grow 12% per level above 1. Level 11 gives a factor of 2.2.
         float rawMul = 1f + 0.12f * (lvl - 1);
         // Bases whose maximum is 0 or less get no value at all. Armor rounds to a whole number,
@@ -285,7 +285,7 @@ public static class ItemGenerator
         var rarity = cat.UniqueRarity ?? cat.Rarities[cat.Rarities.Count - 1];
         var b = u.Base;
         // Unlike Roll, the level is only clamped to 1..50 and not jittered.
-        int lvl = Math.Max(1, Math.Min(50, level));
+        int lvl = Math.Max(1, Math.Min(Rules.LevelCap, level));
         float rawMul = 1f + 0.12f * (lvl - 1);
         float armor = b.ArmorMax > 0 ? (float)Math.Round(Lerp(b.ArmorMin, b.ArmorMax, rng.Next()) * rawMul * rarity.Budget) : 0;
         float dmg = b.DamagePctMax > 0 ? (float)Math.Round(Lerp(b.DamagePctMin, b.DamagePctMax, rng.Next()) * rawMul * rarity.Budget, 1) : 0;

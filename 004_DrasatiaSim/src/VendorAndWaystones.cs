@@ -34,7 +34,7 @@ public sealed class VendorStock
         // affix, a positive weight and an id other than "unique"; if none qualify, null is passed
         // as the rarity.
         var s = new VendorStock { Level = level };
-        var commons = cat.Rarities.Where(r => r.MaxAffixes <= 1 && r.Weight > 0 && r.Id != "unique").Select(r => r.Id).ToList();
+        var commons = cat.Rarities.Where(r => r.MaxAffixes <= 1 && r.Weight > 0 && r.Id != ItemCatalog.UniqueRarityId).Select(r => r.Id).ToList();
         // A null or empty goods list means no filter, so every base is eligible; if no base
         // matches, the shelf stays empty.
         var bases = cat.Bases.Where(b => goods is null || goods.Count == 0 || goods.Contains(GoodsOf(b))).Select(b => b.Id).ToList();

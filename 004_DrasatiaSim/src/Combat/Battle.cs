@@ -88,7 +88,7 @@ namespace Drasatia.Sim.Combat
             var c = _db.Creature(creatureId);
             // Creature levels are clamped to the range 1..50 before they feed HP, armor and attack
             // scaling.
-            level = Math.Max(1, Math.Min(50, level));
+            level = Math.Max(1, Math.Min(Rules.LevelCap, level));
             var owner = ownerId != 0 ? Get(ownerId) : null;
             // A summon takes its owner's team. Without an owner, or with an owner id that no
             // longer resolves, the creature becomes a foe.
