@@ -272,7 +272,7 @@ public static class ItemGenerator
             float v = Lerp(a.Min, a.Max, rng.Next()) + a.PerLevel * (lvl - 1);
             // Crit keeps 4 decimals. Stats up to Wis in enum order become whole numbers of at
             // least 1, and all others keep one decimal. Reordering ItemStat changes this.
-            v = a.Stat == ItemStat.CritChance ? (float)Math.Round(v, 4) : (int)a.Stat <= (int)ItemStat.Wis ? (float)Math.Max(1d, Math.Round(v)) : (float)Math.Round(v, 1);
+            v = a.Stat == ItemStat.CritChance ? (float)Math.Round(v, 4) : a.Stat <= ItemStat.Wis ? (float)Math.Max(1d, Math.Round(v)) : (float)Math.Round(v, 1);
             affixes.Add((a, v));
         }
         return new Item(b, rarity, lvl, armor, dmg, affixes);

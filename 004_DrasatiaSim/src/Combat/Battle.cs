@@ -750,7 +750,7 @@ namespace Drasatia.Sim.Combat
             }
 
             if (_rng.Next() < GoldDropChance)
-                drop.Gold = (long)System.Math.Round((2f + _rng.Next() * 4f) * dead.Level);
+                drop.Gold = (long)Math.Round((2f + _rng.Next() * 4f) * dead.Level);
 
             // Rarität: veränderte Kreaturen garantieren einen Gegenstand.
             var rarity = Elites.LootRarity(dead.Rank);
@@ -763,7 +763,7 @@ namespace Drasatia.Sim.Combat
 
             // Veränderte Kreaturen: mehr Gold.
             if (dead.Rank != EliteRank.Normal)
-                drop.Gold = (long)System.Math.Round(drop.Gold * 2f + dead.Level * 3);
+                drop.Gold = (long)Math.Round(drop.Gold * 2f + dead.Level * 3);
 
             // Wächter liefern eines ihrer Uniques.
             var uniques = dead.Creature.IsBoss && dead.OwnerId == 0
@@ -834,14 +834,14 @@ namespace Drasatia.Sim.Combat
             {
                 foreach (var u in _units.Values)
                 {
-                    u.Gcd = System.Math.Max(0f, u.Gcd - dt);
+                    u.Gcd = Math.Max(0f, u.Gcd - dt);
                     foreach (var k in u.Cooldowns.Keys.ToList())
                     {
                         var v = u.Cooldowns[k] - dt;
                         if (v <= 0f) u.Cooldowns.Remove(k); else u.Cooldowns[k] = v;
                     }
                     foreach (var a in u.AurasInternal)
-                        a.Remaining = System.Math.Max(0f, a.Remaining - dt);
+                        a.Remaining = Math.Max(0f, a.Remaining - dt);
                 }
                 return;
             }
