@@ -258,7 +258,7 @@ namespace Drasatia.Client.Game
             var d0 = Battle.GetDrop(dropId);
             // Someone else's drop is refused while its reservation lasts. The remaining time is
             // rounded up, so 2.1 s shows as "3 s".
-            if (d0 != null && d0.IsReservedFor(Player.Unit.Id, Battle.Time))
+            if (d0 != null && d0.IsReservedForOther(Player.Unit.Id, Battle.Time))
             {
                 var owner = Battle.Get(d0.OwnerId);
                 FloatingText?.Invoke(Player.transform.position + Vector3.up * (Player.Height + .5f),

@@ -785,7 +785,7 @@ namespace Drasatia.Sim.Combat
             if (p == null || !p.IsPlayer || p.IsDead) return false;
             if (!_drops.TryGetValue(dropId, out var d)) return false;
             if (Vec3.DistanceXZ(p.Position, d.Position) > PickupRange) return false;
-            if (d.IsReservedFor(playerId, Time)) return false;
+            if (d.IsReservedForOther(playerId, Time)) return false;
 
             // Gold is always taken in full. Items move only while the bag accepts them, and the
             // rest stay in the drop.

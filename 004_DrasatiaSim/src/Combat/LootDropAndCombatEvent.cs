@@ -11,7 +11,7 @@ public sealed class LootDrop
     /// <summary>Bis wann die Gabe allein dem Besitzer gewidmet ist — danach darf jeder einsammeln.</summary>
     public float ReservedUntil { get; internal set; }
     /// <summary>Ist die Beute jetzt noch einem anderen als <paramref name="playerId"/> vorbehalten?</summary>
-    public bool IsReservedFor(int playerId, float now) => OwnerId != 0 && OwnerId != playerId && now < ReservedUntil;
+    public bool IsReservedForOther(int playerId, float now) => OwnerId != 0 && OwnerId != playerId && now < ReservedUntil;
     public Vec3 Position { get; }
     /// <summary>Gefallenes Gold; 0 wenn nur Stücke fielen.</summary>
     public long Gold { get; internal set; }
