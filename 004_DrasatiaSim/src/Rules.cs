@@ -56,7 +56,7 @@ public static class Rules
     }
 
     /// <summary>Base XP for defeating a monster of a given level, before the level-difference factor.</summary>
-    public static int BaseKillXp(int monsterLevel) => 20 + monsterLevel * Rules.BaseAttribute;
+    public static int BaseKillXp(int monsterLevel) => 20 + monsterLevel * 10;
 
     /// <summary>
     /// Each member's share of XP in a group, so running together is a bit better than soloing each in turn but nothing like
@@ -85,11 +85,11 @@ public static class Rules
 
     /// <summary>Max health, from level, class factor and Stamina.</summary>
     public static int MaxHp(int level, float classHpFactor, int sta) =>
-        (int)Math.Round(50 + level * BaseAttribute * classHpFactor + sta * 8);
+        (int)Math.Round(50 + level * 10 * classHpFactor + sta * 8);
 
     /// <summary>Max mana pool. Scales with level and the spell attribute.</summary>
     public static int MaxMana(int level, int spellAttr) =>
-        level * 6 + spellAttr * BaseAttribute;
+        level * 6 + spellAttr * 10;
 
     /// <summary>
     /// Universal resource cap: mana scales with level and the spell attribute; rage, focus and energy are a flat 100.

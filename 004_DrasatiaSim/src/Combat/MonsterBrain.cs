@@ -101,11 +101,11 @@ public sealed class MonsterBrain
             for (int k = 0; k < ph.Count && ph.Summon != null; k++)
             {
                 // Summons are spread evenly on a circle. With a count of 4 they stand at 0°, 90°,
-                // 180° and 270°, at a radius equal to FleeDuration (2.5 yards).
+                // 180° and 270°, at a radius of 2.5 yards.
                 double rad = Math.PI * 2 * k / Math.Max(1, ph.Count);
                 var m = b.SpawnCreature(ph.Summon, u.Level,
-                    u.Position + new Vec3((float)Math.Cos(rad) * FleeDuration, 0,
-                                          (float)Math.Sin(rad) * FleeDuration),
+                    u.Position + new Vec3((float)Math.Cos(rad) * 2.5f, 0,
+                                          (float)Math.Sin(rad) * 2.5f),
                     u.Id, 0f);
                 // Each summon aims at the boss's current target at once, rather than searching for
                 // its own.
