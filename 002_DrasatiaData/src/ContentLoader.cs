@@ -859,9 +859,9 @@ namespace Drasatia.Data
             return new ItemCatalog(rarities, bases, affixes, uniques, sets);
         }
 
-        private static List<System.ValueTuple<ItemStat, float>> StatMap(Ctx ctx, Obj o, string what)
+        private static List<(ItemStat, float)> StatMap(Ctx ctx, Obj o, string what)
         {
-            var list = new List<System.ValueTuple<ItemStat, float>>();
+            var list = new List<(ItemStat, float)>();
             JsonNode s = o.Raw("stats");
             // stats must be a non-empty object; the error falls back to the owner node when the
             // key is missing.
@@ -872,7 +872,7 @@ namespace Drasatia.Data
                 ItemStat stat;
                 if (!ParseItemStat(kv.Key, out stat)) ctx.Err(kv.Value, what + ": unbekannter Wert \"" + kv.Key + "\"");
                 else if (kv.Value.Kind != JsonKind.Number) ctx.Err(kv.Value, what + ": \"" + kv.Key + "\" muss eine Zahl sein");
-                else list.Add(new System.ValueTuple<ItemStat, float>(stat, (float)kv.Value.Number));
+                else list.Add((stat, (float)kv.Value.Number));
             }
             return list;
         }
