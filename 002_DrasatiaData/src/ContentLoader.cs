@@ -155,7 +155,7 @@ namespace Drasatia.Data
             float hp = (float)o.Number("hpFactor", 0.5, 2.0);
             IReadOnlyList<string> gear = o.Has("gear")
                 ? o.IdList("gear", false)
-                : (IReadOnlyList<string>)Array.Empty<string>();
+                : Array.Empty<string>();
             string mainHand = null, offHand = null;
             JsonNode w = o.Raw("weapons");
             if (w != null)
@@ -305,7 +305,7 @@ namespace Drasatia.Data
                 o.Int("cost", 0, 1000, 0), o.Int("gain", 0, 1000, 0),
                 (float)o.Number("cooldown", 0, 3600, 0),
                 o.Int("maxRank", 1, 5, 1), o.Int("level", 1, 50, 1), o.Int("tier", 1, 10, 1),
-                o.Has("requires") ? o.IdList("requires", false) : (IReadOnlyList<string>)Array.Empty<string>(),
+                o.Has("requires") ? o.IdList("requires", false) : Array.Empty<string>(),
                 ReadCombat(ctx, o, id, kind, target));
         }
 
@@ -456,7 +456,7 @@ namespace Drasatia.Data
                 string raceId = model != null && !lo2.Has("race") ? null : lo2.RefId("race");
                 look = new CreatureLook(
                     raceId, gender == "f" ? Gender.Female : Gender.Male, skin,
-                    lo2.Has("gear") ? lo2.IdList("gear", false) : (IReadOnlyList<string>)Array.Empty<string>(),
+                    lo2.Has("gear") ? lo2.IdList("gear", false) : Array.Empty<string>(),
                     ReadPalette(lo2), lo2.Has("weapon") ? lo2.RefId("weapon") : null,
                     lo2.Str("idle", true), lo2.Str("move", true), lo2.Str("attack", true), lo2.Str("hit", true),
                     lo2.Str("death", true), (float)lo2.Number("scale", 0.5, 3, 1), model);
@@ -574,7 +574,7 @@ namespace Drasatia.Data
                     }
                     look = new CreatureLook(
                         l.RefId("race"), gender == "f" ? Gender.Female : Gender.Male, skin,
-                        l.Has("gear") ? l.IdList("gear", false) : (IReadOnlyList<string>)Array.Empty<string>(),
+                        l.Has("gear") ? l.IdList("gear", false) : Array.Empty<string>(),
                         ReadPalette(l), l.Has("weapon") ? l.RefId("weapon") : null,
                         l.Has("idle") ? l.Str("idle", true) : "Idle_Loop",
                         "Walk_Loop", null, null, null, 1f, null);
@@ -650,7 +650,7 @@ namespace Drasatia.Data
                 quests.Add(new QuestDef(id, o.Text("name", true), o.RefId("giver"),
                     o.Has("turnIn") ? o.RefId("turnIn") : null,
                     o.Int("minLevel", 1, 50, 1),
-                    o.Has("requires") ? o.IdList("requires", false) : (IReadOnlyList<string>)Array.Empty<string>(),
+                    o.Has("requires") ? o.IdList("requires", false) : Array.Empty<string>(),
                     o.Text("offer", true), o.Text("progress", true), o.Text("complete", true),
                     objs, reward));
             }
