@@ -304,7 +304,7 @@ namespace Drasatia.Data
                 id, o.Text("name", true), o.Text("description"), classId, raceId, kind, target,
                 o.Int("cost", 0, 1000, 0), o.Int("gain", 0, 1000, 0),
                 (float)o.Number("cooldown", 0, 3600, 0),
-                o.Int("maxRank", 1, 5, 1), o.Int("level", 1, 50, 1), o.Int("tier", 1, 10, 1),
+                o.Int("maxRank", 1, 5, 1), o.Int("level", 1, Rules.LevelCap, 1), o.Int("tier", 1, 10, 1),
                 o.Has("requires") ? o.IdList("requires", false) : Array.Empty<string>(),
                 ReadCombat(ctx, o, id, kind, target));
         }
@@ -412,8 +412,8 @@ namespace Drasatia.Data
                 // error.
                 lo = (int)lv.Items[0].Number;
                 hi = (int)lv.Items[1].Number;
-                if (lo < 1 || hi > 50 || hi < lo)
-                    ctx.Err(lv, string.Format("Gegner \"{0}\": Level 1..{1}, min ≤ max", id, 50));
+                if (lo < 1 || hi > Rules.LevelCap || hi < lo)
+                    ctx.Err(lv, string.Format("Gegner \"{0}\": Level 1..{1}, min ≤ max", id, Rules.LevelCap));
             }
 
             AttackSpec attack = null;
@@ -649,7 +649,7 @@ namespace Drasatia.Data
                 }
                 quests.Add(new QuestDef(id, o.Text("name", true), o.RefId("giver"),
                     o.Has("turnIn") ? o.RefId("turnIn") : null,
-                    o.Int("minLevel", 1, 50, 1),
+                    o.Int("minLevel", 1, Rules.LevelCap, 1),
                     o.Has("requires") ? o.IdList("requires", false) : Array.Empty<string>(),
                     o.Text("offer", true), o.Text("progress", true), o.Text("complete", true),
                     objs, reward));

@@ -148,7 +148,7 @@ namespace Drasatia.Data
                 var bag = Need(o, "bag");
                 // The size check runs before any item is read, so an oversized list fails without
                 // building a single item.
-                if (bag.Kind != JsonKind.Array || bag.Items.Count > 30) throw new SaveException("\"bag\" muss eine Liste (max. 30) sein");
+                if (bag.Kind != JsonKind.Array || bag.Items.Count > Gear.BagSize) throw new SaveException($"\"bag\" muss eine Liste (max. {Gear.BagSize}) sein");
                 foreach (var item in bag.Items) sheet.Gear.AddToBag(ReadItem(item, db));
                 foreach (var kv in Obj(o, "equipped").Members)
                 {
@@ -164,7 +164,7 @@ namespace Drasatia.Data
             if (version >= 5)
             {
                 var bank = Need(o, "bank");
-                if (bank.Kind != JsonKind.Array || bank.Items.Count > 40) throw new SaveException($"\"bank\" muss eine Liste (max. {40}) sein");
+                if (bank.Kind != JsonKind.Array || bank.Items.Count > Gear.BankSize) throw new SaveException($"\"bank\" muss eine Liste (max. {Gear.BankSize}) sein");
                 foreach (var item in bank.Items) sheet.Gear.RestoreBank(ReadItem(item, db));
                 var rested = Long(o, "rested");
                 if (rested < 0) throw new SaveException("\"rested\" < 0");
@@ -268,7 +268,7 @@ namespace Drasatia.Data
             catch (KeyNotFoundException ex) { throw new SaveException(ex.Message, ex); }
             var level = Int(n, "level");
             // Item level must be from 1 to 50, and an item can carry at most 6 affixes.
-            if (level is < 1 or > 50) throw new SaveException("Gegenstandslevel ungültig");
+            if (level is < 1 or > Rules.LevelCap) throw new SaveException("Gegenstandslevel ungültig");
             var affixes = new List<(AffixDef, float)>();
             var arr = Need(n, "affixes");
             if (arr.Kind != JsonKind.Array || arr.Items.Count > 6) throw new SaveException("\"affixes\" ungültig");
