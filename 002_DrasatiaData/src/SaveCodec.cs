@@ -109,8 +109,6 @@ namespace Drasatia.Data
             var alloc = new AttributeSet(Int(ap, "str"), Int(ap, "sta"), Int(ap, "agi"), Int(ap, "dex"), Int(ap, "int"), Int(ap, "wis"));
 
             CharacterSheet sheet;
-            // Shared out-parameter for TrySkill. It is only read after TrySkill returns true.
-            SkillDef sd = default;
             try
             {
                 Dictionary<string, int>? raw = null;
@@ -122,7 +120,7 @@ namespace Drasatia.Data
                         // A skill is accepted only if it belongs to the saved class or the saved
                         // race. A rank for the other class's skills rejects the whole save, even
                         // if the ID exists.
-                        if (!db.TrySkill(kv.Key, out sd) || (sd.ClassId != cls.Id && sd.RaceId != race.Id))
+                        if (!db.TrySkill(kv.Key, out var sd) || (sd.ClassId != cls.Id && sd.RaceId != race.Id))
                             throw new SaveException($"Fertigkeit \"{kv.Key}\" passt nicht zum Charakter");
                         if (kv.Value.Kind != JsonKind.Number) throw new SaveException("Rang muss eine Zahl sein");
                         raw[kv.Key] = (int)kv.Value.Number;
@@ -190,8 +188,6 @@ namespace Drasatia.Data
             if (!DateTime.TryParse(StrField(o, "savedAt"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var savedAt))
                 throw new SaveException("\"savedAt\" ist kein Datum");
             result.SavedAtUtc = savedAt;
-            SkillDef hotbarSkill = default;
-            WaystoneDef waystone = default;
             if (version >= 4)
             {
                 var hb = Need(o, "hotbar");
@@ -202,7 +198,7 @@ namespace Drasatia.Data
                     // stay in place. Any other entry must be an active skill of the saved class,
                     // so race skills are not allowed here.
                     if (node.Kind == JsonKind.Null) result.Hotbar.Add(null);
-                    else if (node.Kind == JsonKind.String && db.TrySkill(node.String, out hotbarSkill) && hotbarSkill.ClassId == cls.Id && hotbarSkill.Kind == SkillKind.Active)
+                    else if (node.Kind == JsonKind.String && db.TrySkill(node.String, out var hotbarSkill) && hotbarSkill.ClassId == cls.Id && hotbarSkill.Kind == SkillKind.Active)
                         result.Hotbar.Add(node.String);
                     else throw new SaveException("Hotbar enthält eine fremde Fertigkeit");
                 }
@@ -218,7 +214,7 @@ namespace Drasatia.Data
                     // Unknown waystone IDs are dropped without an error, unlike skills and items.
                     // This lets a save outlive a waystone that was removed from the content.
                     // Non-string entries still reject the save.
-                    if (db.TryWaystone(node.String, out waystone))
+                    if (db.TryWaystone(node.String, out _))
                         result.Waystones.Add(node.String);
                 }
             }
