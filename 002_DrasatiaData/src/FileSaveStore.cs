@@ -8,9 +8,7 @@ using Drasatia.Sim;
 namespace Drasatia.Data;
 
 /// <summary>
-/// ---
-/// title: "Spielstände als JSON-Dateien"
-/// ---
+/// Spielstände als JSON-Dateien.
 /// Jeder Spielstand ist eine Datei <c>&lt;slot&gt;.json</c> im gewählten
 /// Verzeichnis. Schreiben vorsichtig: erst in eine temporäre Datei, dann
 /// nach Validierung wegschieben (<c>.bak</c> behält die letzte Version).
