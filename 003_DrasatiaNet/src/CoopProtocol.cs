@@ -253,12 +253,11 @@ public sealed class CoopHost : IDisposable
     }
 
     private static NetWriter PlayerMsg(int unitId, SavedCharacter s) => CoopProtocol.Begin(Msg.Player).Int(unitId).Str(SaveCodec.Write(s));
-    private float _bTime() => _b.Time;
 
     private NetWriter DropMsg(LootDrop d)
     {
         var w = CoopProtocol.Begin(Msg.Drop).Int(d.Id).Vec(d.Position).Long(d.Gold).Int(d.OwnerId)
-            .Float(Math.Max(0f, d.ReservedUntil - _bTime())).Int(d.Items.Count);
+            .Float(Math.Max(0f, d.ReservedUntil - _b.Time)).Int(d.Items.Count);
         foreach (Item i in d.Items) w.Str(SaveCodec.WriteItem(i));
         return w;
     }
