@@ -216,7 +216,7 @@ public sealed class CoopHost : IDisposable
     /// Nach jedem Host-Frame: Ereignisse für die Kopien und alle
     /// <see cref="SnapshotInterval"/> Sekunden ein Bild der Lage.
     /// </summary>
-    public void Publish(float dt, System.Collections.Generic.IReadOnlyList<CombatEvent> events)
+    public void Publish(float dt, IReadOnlyList<CombatEvent> events)
     {
         if (_remotes.Count == 0) return;
         if (events != null && events.Count > 0)
@@ -303,7 +303,7 @@ public sealed class CoopClient : IDisposable
     public event Action<int> PlayerGone;
     public event Action<SnapshotChanges> Snapshot;
     /// <summary>Gold und Gegenstände, die der Host diesem Spieler beim Aufheben gutgeschrieben hat.</summary>
-    public event Action<long, System.Collections.Generic.List<Item>> Reward;
+    public event Action<long, List<Item>> Reward;
     /// <summary>Dieser Spieler hat eine Kreatur getötet (Id der Kreatur).</summary>
     public event Action<string> KillCredit;
     /// <summary>Erfahrungspunkte gingen diesem Spieler zu.</summary>
