@@ -14,7 +14,7 @@ using static Drasatia.Client.UI.UiKit;
 namespace Drasatia.Client.CharacterCreation
 {
     /// <summary>
-    /// 9.1 Character Creation: Volk → Geschlecht → Klasse → Vorschau → Name.
+    /// Character Creation: Volk → Geschlecht → Klasse → Vorschau → Name.
     /// </summary>
     public sealed class CharacterCreationScreen : MonoBehaviour
     {

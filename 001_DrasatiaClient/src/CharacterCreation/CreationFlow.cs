@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 
 namespace Drasatia.Client.CharacterCreation
 {
-    /// <summary>Verbindet den Schaffen-Bildschirm mit dem Spielstart (9.1 → 9.2).</summary>
+    /// <summary>Verbindet den Schaffen-Bildschirm mit dem Spielstart.</summary>
     [RequireComponent(typeof(CharacterCreationScreen))]
     public sealed class CreationFlow : MonoBehaviour
     {
