@@ -41,7 +41,7 @@ namespace Drasatia.Client.Net
 
         /// <summary>Status-Text für die Ansicht.</summary>
         public string Status { get; private set; } = "Allein unterwegs.";
-        public int Port { get; private set; } = 7777;
+        public int Port { get; private set; } = TcpTransport.DefaultPort;
 
         // Anlegen -------------------------------------------------------------------------------
 
@@ -68,7 +68,7 @@ namespace Drasatia.Client.Net
             {
                 // A missing or non-numeric value after the flag falls back to 7777, e.g.
                 // "-coop-host" alone or "-coop-host x".
-                int port = host + 1 < args.Length && int.TryParse(args[host + 1], out var p) ? p : 7777;
+                int port = host + 1 < args.Length && int.TryParse(args[host + 1], out var p) ? p : TcpTransport.DefaultPort;
                 // Only queued here; Update starts hosting once the player exists, because at this
                 // point the world may not be ready.
                 session._pendingHostPort = port;
@@ -101,7 +101,7 @@ namespace Drasatia.Client.Net
         string _pendingJoin;
 
         /// <summary>Öffnet die Gruppe. Die aktuelle Sitzung wird weitergespielt, nichts beginnt neu.</summary>
-        public bool StartHost(int port = 7777)
+        public bool StartHost(int port = TcpTransport.DefaultPort)
         {
             var world = GameWorld.Instance;
             // A headless server has no local player, so only a world is required there.
@@ -174,7 +174,7 @@ namespace Drasatia.Client.Net
             if (Role != CoopRole.None) Leave();
 
             var address_ = address?.Trim();
-            int port = 7777;
+            int port = TcpTransport.DefaultPort;
             // Empty or whitespace input falls back to the local machine.
             if (string.IsNullOrEmpty(address_)) address_ = "127.0.0.1";
             // LastIndexOf so only the final colon splits off the port; colon > 0 rejects a leading
@@ -395,7 +395,7 @@ namespace Drasatia.Client.Net
             UiKit.Column(box, 18, 8f);
             UiKit.Heading(box, "Gruppe (F9)");
             _status = UiKit.Label(box, "", 15, UiKit.Text, FontStyle.Normal, TextAnchor.UpperLeft, 110f);
-            UiKit.TextButton(box, $"Gruppe öffnen (Host, Port {7777})", () => StartHost(7777), 15);
+            UiKit.TextButton(box, $"Gruppe öffnen (Host, Port {TcpTransport.DefaultPort})", () => StartHost(TcpTransport.DefaultPort), 15);
             UiKit.Label(box, "Adresse des Hosts (IP oder IP:Port):", 13, UiKit.TextDim, FontStyle.Normal, TextAnchor.MiddleLeft, 20f);
             _address = UiKit.Input(box, "127.0.0.1", v => _addressText = v);
             UiKit.TextButton(box, "Beitreten", () => Join(_addressText), 15);
@@ -422,7 +422,7 @@ namespace Drasatia.Client.Net
             chatInputRt.anchorMin = Vector2.zero; chatInputRt.anchorMax = Vector2.one;
             chatInputRt.offsetMin = Vector2.zero; chatInputRt.offsetMax = Vector2.zero;
             // Limits a single chat line to 200 characters before it is sent.
-            _chatInput.characterLimit = 200;
+            _chatInput.characterLimit = CoopProtocol.MaxChat;
             // Fires on submit and also on losing focus; blank text is not sent, but the field is
             // always cleared and released.
             _chatInput.onEndEdit.AddListener(text =>
@@ -486,7 +486,7 @@ namespace Drasatia.Client.Net
         void RefreshUi()
         {
             string names = Status;
-            if (Host != null) names += $"\n<color=#b7a88c>Spieler: {Host.PlayerCount}/{4}</color>  " +
+            if (Host != null) names += $"\n<color=#b7a88c>Spieler: {Host.PlayerCount}/{CoopProtocol.MaxPlayers}</color>  " +
                                        string.Join(", ", Host.Remotes.Select(r => r.Save.Sheet.Name));
             if (IsClient) names += "\n<color=#b7a88c>Mitspieler:</color> " +
                                   string.Join(", ", Client.Players.Values.Select(s => s.Sheet.Name));

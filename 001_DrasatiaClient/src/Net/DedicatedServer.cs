@@ -17,7 +17,7 @@ namespace Drasatia.Client.Net
 
         /// <summary>Die Zone, in der der Server wohnt und auf jeden Spieler wartet.</summary>
         public static string Scene { get; private set; } = "Sandbox";
-        public static int Port { get; private set; } = 7777;
+        public static int Port { get; private set; } = Drasatia.Net.TcpTransport.DefaultPort;
         public static bool IsActive { get; private set; }
 
         /// <summary>Startet, bevor die erste Szene lebt.</summary>
@@ -40,7 +40,7 @@ namespace Drasatia.Client.Net
             UnityEngine.QualitySettings.vSyncCount = 0;
             // Keeps the simulation running while the window has no focus.
             UnityEngine.Application.runInBackground = true;
-            Debug.Log($"[DRASATIA] Server startet: Zone {Scene}, Port {Port}, Protokoll {2}");
+            Debug.Log($"[DRASATIA] Server startet: Zone {Scene}, Port {Port}, Protokoll {Drasatia.Net.CoopProtocol.Version}");
 
             // Hosting waits for a loaded scene because StartHost needs a GameWorld.
             SceneManager.sceneLoaded += OnSceneLoaded;
