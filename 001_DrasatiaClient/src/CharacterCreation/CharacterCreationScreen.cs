@@ -148,11 +148,11 @@ namespace Drasatia.Client.CharacterCreation
 
             Heading(left, "Größe");
             // The height scale is limited to 0.94–1.06, with 1 as the start value.
-            _height = UiKit.Slider(left, 0.94f, 1.06f, 1f, v => _draft.SetAppearance(_draft.Appearance.With(height: v)));
+            _height = UiKit.Slider(left, Appearance.MinHeight, Appearance.MaxHeight, 1f, v => _draft.SetAppearance(_draft.Appearance.With(height: v)));
 
             Heading(left, "Hautton");
             var toneRow = Row(left, "Tones", 4, 30);
-            for (int i0 = 0; i0 < 4; i0++)
+            for (int i0 = 0; i0 < Appearance.SkinTones; i0++)
             {
                 int tone = i0;
                 _toneButtons.Add(TextButton(toneRow.transform, (tone + 1).ToString(), () => _draft.SetAppearance(_draft.Appearance.With(skinTone: tone)), 15));

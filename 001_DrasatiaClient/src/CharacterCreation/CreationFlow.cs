@@ -19,8 +19,8 @@ namespace Drasatia.Client.CharacterCreation
                 // The session is started before the scene load, and it stays started even when the
                 // scene is missing from the build.
                 GameSession.StartNew(sheet, look);
-                if (Application.CanStreamedLevelBeLoaded("Sandbox"))
-                    SceneManager.LoadScene("Sandbox");
+                if (Application.CanStreamedLevelBeLoaded(GameSession.FirstScene))
+                    SceneManager.LoadScene(GameSession.FirstScene);
                 else
                     Debug.LogWarning("[DRASATIA] Szene Sandbox ist (noch) nicht im Build.");
             };

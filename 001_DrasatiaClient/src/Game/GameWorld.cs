@@ -124,7 +124,7 @@ namespace Drasatia.Client.Game
             Vector3 p = Player.transform.position;
             foreach (var w in _waystones)
             {
-                if (w == null || Vector3.Distance(w.transform.position, p) > 3.5f) continue;
+                if (w == null || Vector3.Distance(w.transform.position, p) > Waystone.Range) continue;
                 NearWaystone = w;
                 // HashSet.Add returns true only for a waystone not seen before, so the banner,
                 // ring and save happen once per waystone. NearWaystone ends up as the last
@@ -271,7 +271,7 @@ namespace Drasatia.Client.Game
                 var d = Battle.GetDrop(dropId);
                 // The group-client path checks a 4-unit XZ range locally. The drop's removal and
                 // the reward come from the host, through DropTaken and OnCoopReward.
-                if (d == null || Drasatia.Sim.Combat.Vec3.DistanceXZ(Player.Unit.Position, d.Position) > 4f) return false;
+                if (d == null || Drasatia.Sim.Combat.Vec3.DistanceXZ(Player.Unit.Position, d.Position) > Battle.PickupRange) return false;
                 _coop.PickUp(dropId);   // der Server rückt nach – BeuteGenommen räumt auf
                 return true;
             }

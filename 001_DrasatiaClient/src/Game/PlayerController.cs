@@ -44,7 +44,7 @@ namespace Drasatia.Client.Game
             var s = _world.Sheet;
             var saved = GameSession.Current?.Hotbar;
             // gespeicherte Hotbar (6 oder 8 Slots) auf 8 auffüllen
-            if (saved != null && (saved.Count == 6 || saved.Count == 8))
+            if (saved != null && (saved.Count == 6 || saved.Count == ClassSlots))
             {
                 Slots.AddRange(saved);
                 while (Slots.Count < ClassSlots) Slots.Add(null);

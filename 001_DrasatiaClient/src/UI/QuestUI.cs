@@ -303,9 +303,7 @@ namespace Drasatia.Client.UI
             if (_talking == null) return;
             _dialog.SetActive(false);
             _bank.SetActive(true);
-            // Capacity is written as a literal here and in the header below. Both must match the
-            // vault's real limit.
-            _bankInfo.text = $"Das Bankfach fasst {40} Gegenstände und ist in jeder Bank dasselbe.";
+            _bankInfo.text = $"Das Bankfach fasst {Gear.BankSize} Gegenstände und ist in jeder Bank dasselbe.";
             ShowBank();
         }
 
@@ -323,7 +321,7 @@ namespace Drasatia.Client.UI
         {
             var gear = _world.Sheet.Gear;
             // For example, 12 items give "Bankfach 12/40".
-            _bankHead.text = $"{_talking.Def.Name.De} – Bankfach {gear.Bank.Count}/{40}";
+            _bankHead.text = $"{_talking.Def.Name.De} – Bankfach {gear.Bank.Count}/{Gear.BankSize}";
 
             Clear(_vaultList);
             Clear(_vaultBag);
@@ -871,7 +869,7 @@ namespace Drasatia.Client.UI
                 // is left alone here.
                 if (kb.fKey.wasPressedThisFrame && !DialogOpen && !TravelOpen
                     && _world.NearWaystone != null
-                    && _world.Npcs.All(n => Vector3.Distance(n.transform.position, _world.Player.transform.position) > 3.2f))
+                    && _world.Npcs.All(n => Vector3.Distance(n.transform.position, _world.Player.transform.position) > NpcView.TalkRange))
                     OpenTravel();
             }
 
