@@ -114,7 +114,7 @@ namespace Drasatia.Client.Audio
                     // inside that window also collapse to one sound.
                     if (Time.time - _lastHit < 0.04f) break; // a single swing can multi-hit: one voice, not a chorus
                     _lastHit = Time.time;
-                    Play(HitClip(e.School), dst != null ? dst.transform.position : (Vector3?)null,
+                    Play(HitClip(e.School), dst != null ? dst.transform.position : null,
                          e.Crit ? 1f : 0.75f, e.Crit ? 0.9f : 1f);
                     break;
                 case EventKind.SkillUsed:

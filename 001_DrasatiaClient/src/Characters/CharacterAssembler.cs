@@ -222,7 +222,7 @@ namespace Drasatia.Client.Characters
                             if (SkinCache.TryGetValue(key, out var cached) && cached != null) { ms[i] = cached; continue; }
                             var m = new Material(ms[i]) { name = ms[i].name };
                             if (skinOverride != null)
-                                m.SetColor("_BaseColor", (Color)new Color32(
+                                m.SetColor("_BaseColor", new Color32(
                                     skinOverride.Value.R, skinOverride.Value.G,
                                     skinOverride.Value.B, 255));
                             else
@@ -362,7 +362,7 @@ namespace Drasatia.Client.Characters
                 if (!TintCache.TryGetValue((m, c), out var tinted) || tinted == null)
                 {
                     tinted = new Material(m) { name = m.name };
-                    tinted.SetColor("_BaseColor", (Color)new Color32(c.R, c.G, c.B, 255));
+                    tinted.SetColor("_BaseColor", new Color32(c.R, c.G, c.B, 255));
                     TintCache[(m, c)] = tinted;
                 }
                 mats[i] = tinted;
@@ -395,7 +395,7 @@ namespace Drasatia.Client.Characters
                             if (!TintCache.TryGetValue((ms[i], l.Skin.Value), out var m) || m == null)
                             {
                                 m = new Material(ms[i]) { name = ms[i].name };
-                                m.SetColor("_BaseColor", (Color)new Color32(
+                                m.SetColor("_BaseColor", new Color32(
                                     l.Skin.Value.R, l.Skin.Value.G, l.Skin.Value.B, 255));
                                 TintCache[(ms[i], l.Skin.Value)] = m;
                             }

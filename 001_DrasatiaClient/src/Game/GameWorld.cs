@@ -591,7 +591,7 @@ namespace Drasatia.Client.Game
             foreach (var v in _views.Values)
                 if (v.Brain != null && !v.Unit.IsDead)
                 {
-                    Vector3? go = v.Brain.Destination.HasValue ? UnitView.ToWorld(v.Brain.Destination.Value) : (Vector3?)null;
+                    Vector3? go = v.Brain.Destination.HasValue ? UnitView.ToWorld(v.Brain.Destination.Value) : null;
                     v.Steer(go, dt);
                     var tgt = Battle.Get(v.Unit.TargetId);
                     if (tgt != null && v.Brain.State == BrainState.Attack) v.Face(UnitView.ToWorld(tgt.Position));
