@@ -255,14 +255,14 @@ namespace Drasatia.Client.Game
         public bool PickUp(int dropId)
         {
             if (Player == null) return false;
-            var d0 = Battle.GetDrop(dropId);
+            var drop = Battle.GetDrop(dropId);
             // Someone else's drop is refused while its reservation lasts. The remaining time is
             // rounded up, so 2.1 s shows as "3 s".
-            if (d0 != null && d0.IsReservedForOther(Player.Unit.Id, Battle.Time))
+            if (drop != null && drop.IsReservedForOther(Player.Unit.Id, Battle.Time))
             {
-                var owner = Battle.Get(d0.OwnerId);
+                var owner = Battle.Get(drop.OwnerId);
                 FloatingText?.Invoke(Player.transform.position + Vector3.up * (Player.Height + .5f),
-                    "Gehört " + (owner?.Name ?? "jemand anderem") + $" (noch {Mathf.CeilToInt(d0.ReservedUntil - Battle.Time)} s)",
+                    "Gehört " + (owner?.Name ?? "jemand anderem") + $" (noch {Mathf.CeilToInt(drop.ReservedUntil - Battle.Time)} s)",
                     new Color(.85f, .8f, .7f), .8f);
                 return false;
             }
@@ -752,10 +752,10 @@ namespace Drasatia.Client.Game
                     case EventKind.LootDropped:
                         {
                             // For drop events, Amount carries the drop id.
-                            var d0 = Battle.GetDrop(Mathf.RoundToInt(e.Amount));
-                            if (d0 == null) break;
-                            var lv0 = LootView.Create(d0);
-                            _loot[d0.Id] = lv0;
+                            var drop = Battle.GetDrop(Mathf.RoundToInt(e.Amount));
+                            if (drop == null) break;
+                            var lv0 = LootView.Create(drop);
+                            _loot[drop.Id] = lv0;
                             break;
                         }
                     case EventKind.LootPicked:
@@ -802,12 +802,12 @@ namespace Drasatia.Client.Game
                 Mount.Dismount();
             if (src == null || !Db.TrySkill(e.SkillId, out var skill)) return;
 
-            var vis = src.Unit.Sheet?.Class.Id ?? "";
-            var (clip, secs) = SkillVisuals.ClipFor(skill, vis);
+            var classId = src.Unit.Sheet?.Class.Id ?? "";
+            var (clip, rate) = SkillVisuals.ClipFor(skill, classId);
             var target = UnitView.ToWorld(e.Position);
             if (dst != null && dst != src) src.Face(dst.transform.position);
             else if (skill.Target == SkillTarget.Ground) src.Face(target);
-            src.PlayAction(catalog.FindClip(clip), secs);
+            src.PlayAction(catalog.FindClip(clip), rate);
 
             // Die Farbe kommt aus der Schule der Fertigkeit.
             Drasatia.Sim.School school = SkillVisuals.SchoolOf(skill);
