@@ -754,8 +754,7 @@ namespace Drasatia.Client.Game
                             // For drop events, Amount carries the drop id.
                             var drop = Battle.GetDrop(Mathf.RoundToInt(e.Amount));
                             if (drop == null) break;
-                            var lv0 = LootView.Create(drop);
-                            _loot[drop.Id] = lv0;
+                            _loot[drop.Id] = LootView.Create(drop);
                             break;
                         }
                     case EventKind.LootPicked:
