@@ -137,9 +137,9 @@ namespace Drasatia.Client.CharacterCreation
             var presetRow = Row(left, "Presets", 4, 30);
             // There are always three preset slots; Refresh hides the slots the chosen people and
             // gender have no preset for.
-            for (int i0 = 0; i0 < 3; i0++)
+            for (int k = 0; k < 3; k++)
             {
-                int idx = i0;
+                int idx = k;
                 var b = TextButton(presetRow.transform, "", () => _draft.ApplyPreset(idx), 12);
                 _presetButtons.Add(b);
             }
@@ -152,9 +152,9 @@ namespace Drasatia.Client.CharacterCreation
 
             Heading(left, "Hautton");
             var toneRow = Row(left, "Tones", 4, 30);
-            for (int i0 = 0; i0 < Appearance.SkinTones; i0++)
+            for (int k = 0; k < Appearance.SkinTones; k++)
             {
-                int tone = i0;
+                int tone = k;
                 _toneButtons.Add(TextButton(toneRow.transform, (tone + 1).ToString(), () => _draft.SetAppearance(_draft.Appearance.With(skinTone: tone)), 15));
             }
 

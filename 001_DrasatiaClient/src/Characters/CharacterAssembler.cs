@@ -415,10 +415,10 @@ namespace Drasatia.Client.Characters
             // root, at least 0.4; with no renderers the height is 1.
             if (animator != null && !animator.isHuman) // Kreaturmodell
             {
-                var byR = animator.GetComponentsInChildren<Renderer>();
-                if (byR.Length == 0) return 1f;
-                var b = byR[0].bounds;
-                foreach (var r in byR) b.Encapsulate(r.bounds);
+                var renderers = animator.GetComponentsInChildren<Renderer>();
+                if (renderers.Length == 0) return 1f;
+                var b = renderers[0].bounds;
+                foreach (var r in renderers) b.Encapsulate(r.bounds);
                 return Mathf.Max(0.4f, b.max.y - animator.transform.position.y);
             }
             // Humanoids: head height above the root plus 0.12 m; without a head bone, 1.8, which

@@ -173,18 +173,18 @@ namespace Drasatia.Client.Net
             }
             if (Role != CoopRole.None) Leave();
 
-            var address_ = address?.Trim();
+            var hostAddress = address?.Trim();
             int port = TcpTransport.DefaultPort;
             // Empty or whitespace input falls back to the local machine.
-            if (string.IsNullOrEmpty(address_)) address_ = "127.0.0.1";
+            if (string.IsNullOrEmpty(hostAddress)) hostAddress = "127.0.0.1";
             // LastIndexOf so only the final colon splits off the port; colon > 0 rejects a leading
             // colon, and an unparsable suffix leaves the whole text as the address with port 7777.
-            var colon = address_.LastIndexOf(':');
-            if (colon > 0 && int.TryParse(address_.Substring(colon + 1), out var p)) { port = p; address_ = address_.Substring(0, colon); }
+            var colon = hostAddress.LastIndexOf(':');
+            if (colon > 0 && int.TryParse(hostAddress.Substring(colon + 1), out var p)) { port = p; hostAddress = hostAddress.Substring(0, colon); }
 
             try
             {
-                var transport = TcpTransport.Connect(address_, port, 5000);
+                var transport = TcpTransport.Connect(hostAddress, port, 5000);
                 Client = new CoopClient(transport, ContentService.Db) { LocalSheet = () => GameSession.Current?.Sheet };
                 Client.Welcome += OnWelcome;
                 Client.Chat += AddLine;
@@ -206,7 +206,7 @@ namespace Drasatia.Client.Net
 
                 Role = CoopRole.Client;
                 Port = port;
-                Status = $"Verbinde mit {address_}:{port} …";
+                Status = $"Verbinde mit {hostAddress}:{port} …";
                 // The call can still fail later through Rejected or Disconnected; true here only
                 // means the connection opened.
                 Client.Join(GameSession.Current);
@@ -406,17 +406,17 @@ namespace Drasatia.Client.Net
             _panel.SetActive(false);
 
             // Das Chat-Log ist im Spiel immer offen, das Eingabefeld nur auf Abruf.
-            var box2 = UiKit.Anchor(UiKit.Rect("Chat", root), new Vector2(0.01f, 0.26f), new Vector2(0.3f, 0.47f));
-            _chatBox = box2.gameObject;
-            var chatBg = box2.gameObject.AddComponent<Image>();
+            var chat = UiKit.Anchor(UiKit.Rect("Chat", root), new Vector2(0.01f, 0.26f), new Vector2(0.3f, 0.47f));
+            _chatBox = chat.gameObject;
+            var chatBg = chat.gameObject.AddComponent<Image>();
             chatBg.color = new Color(0f, 0f, 0f, 0.55f);
             chatBg.raycastTarget = false;
-            _chatLog = UiKit.Label(box2, "", 16, Color.white, FontStyle.Normal, TextAnchor.LowerLeft);
+            _chatLog = UiKit.Label(chat, "", 16, Color.white, FontStyle.Normal, TextAnchor.LowerLeft);
             UiKit.Anchor(_chatLog.rectTransform, new Vector2(0, 0.18f), Vector2.one, new Vector2(8, 2), new Vector2(-8, -4));
             _chatLog.supportRichText = true;
             _chatLog.raycastTarget = false;
             // Die Eingabezeile unter der Log-Fläche, volle Breite.
-            var inputRow = UiKit.Anchor(UiKit.Rect("ChatInputRow", box2), Vector2.zero, new Vector2(1, 0.17f), new Vector2(4, 2), new Vector2(-4, 0));
+            var inputRow = UiKit.Anchor(UiKit.Rect("ChatInputRow", chat), Vector2.zero, new Vector2(1, 0.17f), new Vector2(4, 2), new Vector2(-4, 0));
             _chatInput = UiKit.Input(inputRow, "Enter: schreiben …", _ => { });
             var chatInputRt = (RectTransform)_chatInput.transform;
             chatInputRt.anchorMin = Vector2.zero; chatInputRt.anchorMax = Vector2.one;
@@ -434,7 +434,7 @@ namespace Drasatia.Client.Net
                     UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
                 _justSent = true;
             });
-            box2.gameObject.SetActive(false);
+            chat.gameObject.SetActive(false);
 
             _party = UiKit.Anchor(UiKit.Rect("Party", root), new Vector2(0.01f, 0.62f), new Vector2(0.16f, 0.9f));
         }
