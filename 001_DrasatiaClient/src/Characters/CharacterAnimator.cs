@@ -14,11 +14,11 @@ namespace Drasatia.Client.Characters
     public sealed class CharacterAnimator : MonoBehaviour
     {
         // Mixer inputs 0 and 1 are the cross-fading loops, input 2 the one-shot.
-        private const int P_ACTION = 2;
+        private const int ActionInput = 2;
         /// <summary>
-        /// The mixer has three inputs, matching the two loop slots plus P_ACTION.
+        /// The mixer has three inputs, matching the two loop slots plus ActionInput.
         /// </summary>
-        private const int SLOTS = 3;
+        private const int InputCount = 3;
 
         /// <summary>Idle-to-run crossfade, seconds.</summary>
         public float loopFade = 0.2f;
@@ -60,7 +60,7 @@ namespace Drasatia.Client.Characters
             _graph = PlayableGraph.Create(name + "_anim");
             _graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
 
-            _mixer = AnimationMixerPlayable.Create(_graph, SLOTS);
+            _mixer = AnimationMixerPlayable.Create(_graph, InputCount);
             var output = AnimationPlayableOutput.Create(_graph, "out", animator);
             output.SetSourcePlayable(_mixer);
             _graph.Play();
@@ -115,7 +115,7 @@ namespace Drasatia.Client.Characters
             // Only one one-shot exists at a time; a new one cuts the previous one off immediately.
             if (_action.IsValid())
             {
-                _graph.Disconnect(_mixer, P_ACTION);
+                _graph.Disconnect(_mixer, ActionInput);
                 _action.Destroy();
             }
 
@@ -123,7 +123,7 @@ namespace Drasatia.Client.Characters
             _action.SetApplyFootIK(true);
             _action.SetSpeed(speed);
             _action.SetTime(0);
-            _graph.Connect(_action, 0, _mixer, P_ACTION);
+            _graph.Connect(_action, 0, _mixer, ActionInput);
             _actionClip = clip;
             _actionTime = 0;
             // Length is measured in real seconds: a 1 s clip at speed 2 lasts 0.5 s. The floor
@@ -176,7 +176,7 @@ namespace Drasatia.Client.Characters
             float loops = 1f - _actionWeight;
             _mixer.SetInputWeight(_active, _loopBlend * loops);
             _mixer.SetInputWeight(1 - _active, (1f - _loopBlend) * loops);
-            _mixer.SetInputWeight(P_ACTION, _actionWeight);
+            _mixer.SetInputWeight(ActionInput, _actionWeight);
         }
 
         /// <summary>Evaluates one frame with the loop at a chosen time.</summary>
@@ -189,7 +189,7 @@ namespace Drasatia.Client.Characters
             // normal Update.
             _mixer.SetInputWeight(_active, 1f - _actionWeight);
             _mixer.SetInputWeight(1 - _active, 0f);
-            _mixer.SetInputWeight(P_ACTION, _actionWeight);
+            _mixer.SetInputWeight(ActionInput, _actionWeight);
             _graph.Evaluate(0f);
         }
 
