@@ -328,10 +328,8 @@ namespace Drasatia.Client.UI
 
             // The lists are copied before building buttons, so a click that moves items rebuilds
             // from fresh data. It never walks the live collection.
-            foreach (var item in gear.Bank.ToList())
+            foreach (var it in gear.Bank.ToList())
             {
-                // Each click handler keeps its own item.
-                var it = item;
                 BankButton(_vaultList, it, () =>
                 {
                     _bankInfo.text = _world.Withdraw(it) ? "Abgehoben: " + it.Name : "Deine Tasche ist voll.";
@@ -340,9 +338,8 @@ namespace Drasatia.Client.UI
             }
             if (gear.Bank.Count == 0) UiKit.Label(_vaultList, "<i>Leer.</i>", 15, UiKit.TextDim, FontStyle.Normal, TextAnchor.MiddleLeft);
 
-            foreach (var item in gear.Bag.ToList())
+            foreach (var it in gear.Bag.ToList())
             {
-                var it = item;
                 BankButton(_vaultBag, it, () =>
                 {
                     _bankInfo.text = _world.Deposit(it) ? "Eingelagert: " + it.Name : "Das Bankfach ist voll.";
@@ -514,9 +511,8 @@ namespace Drasatia.Client.UI
             Clear(_stockList);
             Clear(_bagList);
 
-            foreach (var item in stock.Items.ToList())
+            foreach (var it in stock.Items.ToList())
             {
-                var it = item;
                 TradeButton(_stockList, ItemLine(it, Pricing.BuyPrice(it)), it, () =>
                 {
                     Report(_world.Buy(npcId, it), it, true);
@@ -525,17 +521,15 @@ namespace Drasatia.Client.UI
             if (stock.Buyback.Count > 0)
             {
                 UiKit.Heading(_stockList, "Rückkauf");
-                foreach (var item in stock.Buyback.ToList())
+                foreach (var it in stock.Buyback.ToList())
                 {
-                    var it = item;
                     // Buyback is listed at the sell price, the amount the player got for the item.
                     TradeButton(_stockList, ItemLine(it, Pricing.SellPrice(it)), it, () => Report(_world.Buy(npcId, it), it, true));
                 }
             }
 
-            foreach (var item in gear.Bag.ToList())
+            foreach (var it in gear.Bag.ToList())
             {
-                var it = item;
                 TradeButton(_bagList, ItemLine(it, Pricing.SellPrice(it)), it, () =>
                 {
                     Report(_world.Sell(npcId, it), it, false);
