@@ -151,13 +151,13 @@ namespace Drasatia.Client.Game
             // The gold is spent before the scene change. Nothing here checks SpendGold's result,
             // so any cost gate has to come from CanTravel.
             Sheet.Gear.SpendGold(Travel.Cost(Sheet.Level));
-            var wd = waystoneDef(waystoneId);
+            var wd = WaystoneDefOf(waystoneId);
             Travelling?.Invoke(wd.Scene, wd.SpawnId);
             GameSession.Travel(wd.Scene, wd.SpawnId);
             return r;
         }
 
-        private WaystoneDef waystoneDef(string id)
+        private WaystoneDef WaystoneDefOf(string id)
         {
             Db.TryWaystone(id, out var d);
             return d;
@@ -812,10 +812,10 @@ namespace Drasatia.Client.Game
             Drasatia.Sim.School school = SkillVisuals.SchoolOf(skill);
             Color col = SkillVisuals.ColorOf(school);
             var c = skill.Combat;
-            bool hex = c.Damage?.Scale == ScaleKind.Spell || c.Heal != null;
+            bool magic = c.Damage?.Scale == ScaleKind.Spell || c.Heal != null;
             Vector3 casterHand = src.transform.position + Vector3.up * src.Height * 0.75f
                                + src.transform.forward * 0.4f;
-            if (hex) SchoolFx.CastGlow(casterHand, school);
+            if (magic) SchoolFx.CastGlow(casterHand, school);
             // Magische Sofort-Treffer bekommen eine leuchtende Kugel, Geschosse fliegen
             // in der Farbe ihrer Schule.
             if (school == Drasatia.Sim.School.Arcane && dst != null && c.ProjectileSpeed <= 0f)
