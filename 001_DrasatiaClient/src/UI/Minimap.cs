@@ -50,8 +50,7 @@ namespace Drasatia.Client.UI
             _smallRt = new RenderTexture(384, 384, 16) { name = "MinimapSmall" };
             _bigRt = new RenderTexture(1024, 1024, 16) { name = "MinimapBig" };
 
-            var cam = new GameObject("MinimapCamera").AddComponent<Camera>();
-            _mapCam = cam;
+            _mapCam = new GameObject("MinimapCamera").AddComponent<Camera>();
             _mapCam.orthographic = true;
             _mapCam.clearFlags = CameraClearFlags.SolidColor;
             _mapCam.backgroundColor = new Color(0.08f, 0.09f, 0.10f);
@@ -61,7 +60,7 @@ namespace Drasatia.Client.UI
             // Disabled so the camera never renders on its own; RenderSmall and RenderBig set size,
             // position and target before each manual Render call.
             _mapCam.enabled = false;               // manual rendering only
-            var uacd = cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+            var uacd = _mapCam.gameObject.AddComponent<UniversalAdditionalCameraData>();
             uacd.renderShadows = false;
             uacd.renderPostProcessing = false;
 
