@@ -45,7 +45,7 @@ public static class SkillVisuals
     /// <summary>A skill's school, from its Damage/Heal payload (Physical if neither - still readable against the row color).</summary>
     public static School SchoolOf(SkillDef s)
     {
-        // Damage wins over Heal, a heal counts as Light, then the first effect's school is used.
+        // Damage wins over Heal, a heal counts as Holy, then the first effect's school is used.
         // With none of these the skill is Physical.
         if (s.Combat.Damage != null) return s.Combat.Damage.School;
         if (s.Combat.Heal != null) return School.Holy;
