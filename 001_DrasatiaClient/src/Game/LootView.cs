@@ -24,7 +24,7 @@ namespace Drasatia.Client.Game
             var top = System.Linq.Enumerable.FirstOrDefault(
                 System.Linq.Enumerable.OrderByDescending(drop.Items, it => it.Rarity.Budget));
             Color color = top != null
-                ? new Color32(top.Rarity.Color.R, top.Rarity.Color.G, top.Rarity.Color.B, 255)
+                ? (Color)new Color32(top.Rarity.Color.R, top.Rarity.Color.G, top.Rarity.Color.B, 255)
                 : new Color(1f, 0.82f, 0.3f);
 
             var go = new GameObject($"Loot_{drop.Id}");
