@@ -32,6 +32,36 @@ static class Client
     /// <summary>Setzt den gespeicherten Helden fort und spielt die Zeilen.</summary>
     public static PlayerRun Play(string dir, params string[] lines) => Clean(PlayerRun.RunIn(dir, [], ["click Fortsetzen: Alrik", .. lines]));
 
+    /// <summary>Setzt den gespeicherten Helden fort; weiter mit Step und Repeat, am Ende <c>Clean(p.Finish())</c>.</summary>
+    public static PlayerRun Start(string dir)
+    {
+        var p = PlayerRun.Start([], dir);
+        p.Send("click Fortsetzen: Alrik");
+        return p;
+    }
+
+    /// <summary>Spielt die Zeilen im laufenden Spiel, dann `screen`, und gibt dessen Texte zurück.</summary>
+    public static string Step(PlayerRun p, params string[] lines)
+    {
+        int n = Screens(p);
+        p.Send([.. lines, "screen"]);
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (Screens(p) == n && DateTime.UtcNow < until) Thread.Sleep(50);
+        Assert.True(Screens(p) > n, p.Output);
+        return Screen(p, ^1);
+    }
+
+    /// <summary>Spielt die Zeilen wieder (Zufall: Verfehlen, Elite-Gegner), bis der Schirm danach passt,
+    /// höchstens <c>tries</c>-mal; gibt den letzten Schirm zurück.</summary>
+    public static string Repeat(PlayerRun p, int tries, Func<string, bool> done, params string[] lines)
+    {
+        var s = Step(p, lines);
+        for (int i = 1; i < tries && !done(s); i++) s = Step(p, lines);
+        return s;
+    }
+
+    static int Screens(PlayerRun p) => Regex.Count(p.Output, "=== end ===");
+
     public static FileSaveStore Store(string dir) => new(Path.Combine(dir, "saves"), Shipped.Db);
     public static SavedCharacter Load(string dir) => Store(dir).Load("alrik");
 
@@ -40,7 +70,7 @@ static class Client
         Regex.Replace(r.Output.Split("=== screen ===").Skip(1).Select(b => b.Split("=== end ===")[0]).ToArray()[n], @"\n\s*\n", "\n");
 
     /// <summary>Jede Zeile wurde verstanden, kein Fehler gemeldet, das Spiel endete selbst.</summary>
-    static PlayerRun Clean(PlayerRun r)
+    public static PlayerRun Clean(PlayerRun r)
     {
         Assert.True(r.ExitCode == 0, $"Exit {r.ExitCode}\n{r.Output}\n{r.Error}");
         Assert.False(("\n" + r.Output).Contains("\n? ") || r.Output.Contains("Error:"), r.Output);

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+using Drasatia.Sim;
 using Xunit;
 
 namespace Drasatia.Tests;
@@ -8,38 +10,52 @@ public class ClientCombatTests
 {
     static string[] Repeat(int n, params string[] lines) => Enumerable.Repeat(lines, n).SelectMany(l => l).ToArray();
 
-    /// <summary>Der Held erschlägt die Ghule im Lager mit Taste 1.</summary>
-    static string[] ClearGhouls(int presses) => ["hold s 3.3", .. Repeat(presses, "key 1", "wait 0.5")];
-
     static string Fighter(int level) => Client.Saved(level, edit: s => s.Hotbar.AddRange(Client.StrikeOn1));
+
+    const string FullLife = @"Ghul  St\. \d\nLeben (\d+)/\1\s", Alive = @"Ghul  St\. \d\n";
 
     [Fact]
     public void TabTargetsAndSkillsFire()
     {
-        var r = Client.Play(Fighter(1), "hold s 2", "key tab", "screen", "key 1", "wait 1", "key 1", "wait 1", "key right", "wait 1", "screen");
-        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1\s", Client.Screen(r, 0));
-        var after = Client.Screen(r, 1);
-        Assert.DoesNotMatch(@"Ghul  St\. \d\nLeben (\d+)/\1\s", after);             // getroffen
+        using var p = Client.Start(Fighter(1));
+        Assert.Matches(FullLife, Client.Step(p, "hold s 2", "key tab"));
+        p.Send("key 1", "wait 1");
+        Client.Repeat(p, 10, s => !Regex.IsMatch(s, FullLife), "key 1", "wait 1");   // bis ein Hieb trifft
+        var after = Client.Step(p, "key right", "wait 1");
+        Assert.DoesNotMatch(FullLife, after);                                         // getroffen
         Assert.Matches(@"RMB\nSchlachtruf\n\d+\.\d s", after);                      // mit der Wut der Hiebe gerufen
+        Client.Clean(p.Finish());
     }
 
     [Fact]
     public void Fight_KillsGiveXpAndLoot()
     {
         var dir = Fighter(4);   // gegen Ghule der Stufe 1–2 gibt es ab Stufe 10 keine EP mehr
-        Client.Play(dir, [.. ClearGhouls(20), "hold s 0.3", "hold w 0.6", "hold s 0.3", "hold a 0.3", "hold d 0.6", "hold a 0.3", "hold w 0.3", "hold s 0.6"]);
+        using var p = Client.Start(dir);
+        p.Send("hold s 3.3");
+        // Hiebe, dann ein paar Schritte um die Stelle, bis der Spielstand (beim Aufheben gesichert) die Beute hält
+        Client.Repeat(p, 15, _ => Looted(Client.Load(dir)), [.. Repeat(4, "key 1", "wait 0.5"),
+            "hold s 0.3", "hold w 0.6", "hold s 0.3", "hold a 0.3", "hold d 0.6", "hold a 0.3", "hold w 0.3", "hold s 0.6"]);
+        Client.Clean(p.Finish());
         var s = Client.Load(dir);
         Assert.True(s.Sheet.Xp > 0);
-        Assert.True(s.Sheet.Gear.Gold > 0 || s.Sheet.Gear.Bag.Count > 0);
+        Assert.True(Looted(s));
     }
+
+    static bool Looted(SavedCharacter s) => s.Sheet.Gear.Gold > 0 || s.Sheet.Gear.Bag.Count > 0;
 
     [Fact]
     public void Creatures_RespawnAfterTheyDie()
     {
+        using var p = Client.Start(Fighter(10));
+        p.Send("hold s 3.3");
+        // Taste 1 nimmt den nächsten Ghul in Reichweite; dreimal nacheinander keiner mehr: das Lager ist leer.
+        int none = 0;
+        Client.Repeat(p, 60, s => (none = Regex.IsMatch(s, Alive) ? 0 : none + 1) == 3, "key 1", "wait 0.5");
         // Von (0, 5) aus reicht Tab (30 m) nur bis zum Ghullager.
-        var r = Client.Play(Fighter(10), [.. ClearGhouls(16), "hold w 4", "key tab", "screen", "wait 20", "key tab", "screen"]);
-        Assert.DoesNotMatch(@"Ghul  St\. \d\n", Client.Screen(r, 0));              // keiner lebt mehr (höchstens „– tot“)
-        Assert.Matches(@"Ghul  St\. \d\nLeben (\d+)/\1\s", Client.Screen(r, 1));
+        Assert.DoesNotMatch(Alive, Client.Step(p, "hold w 4", "key tab"));         // keiner lebt mehr (höchstens „– tot“)
+        Assert.Matches(FullLife, Client.Step(p, "wait 20", "key tab"));
+        Client.Clean(p.Finish());
     }
 
     [Fact]

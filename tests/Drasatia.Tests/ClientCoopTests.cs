@@ -73,20 +73,11 @@ public sealed class ClientCoopTests : IClassFixture<ClientCoopTests.Party>
         return true;
     }
 
-    /// <summary>Die Texte, die gerade zu sehen sind (eine <c>screen</c>-Ausgabe).</summary>
-    static string Screen(PlayerRun p)
-    {
-        int at = p.Output.Length;
-        p.Send("screen");
-        Until(() => p.Output.IndexOf("=== end ===", at, StringComparison.Ordinal) >= 0, 20);
-        return p.Output[at..];
-    }
-
     /// <summary>Wartet, bis der Text auf dem Schirm des Spielers steht.</summary>
     static void Sees(PlayerRun p, string text, int seconds = 30)
     {
         string last = "";
-        Assert.True(Until(() => (last = Screen(p)).Contains(text), seconds), $"„{text}“ fehlt auf dem Schirm:\n{last}");
+        Assert.True(Until(() => (last = Client.Step(p)).Contains(text), seconds), $"„{text}“ fehlt auf dem Schirm:\n{last}");
     }
 
     [Fact]
@@ -123,12 +114,12 @@ public sealed class ClientCoopTests : IClassFixture<ClientCoopTests.Party>
         // nichts), und der Spielstand hält fest, was der Server dem Helden gutgeschrieben hat.
         bool looted = Until(() =>
         {
-            if (Screen(a).Contains("– tot")) a.Send("hold s 0.3", "hold w 0.6", "hold s 0.3", "hold a 0.3", "hold d 0.6", "hold a 0.3", "key tab");
+            if (Client.Step(a).Contains("– tot")) a.Send("hold s 0.3", "hold w 0.6", "hold s 0.3", "hold a 0.3", "hold d 0.6", "hold a 0.3", "key tab");
             else a.Send(round++ % 40 == 0 ? "key tab" : "", "key 1");
             s = store.Load("alrik");
             return s.Sheet.Gear.Gold > 0 || s.Sheet.Gear.Bag.Count > 0;
         }, 100);
-        Assert.True(looted, Screen(a));
+        Assert.True(looted, Client.Step(a));
         Assert.True(s.Sheet.Xp > 0 || s.Sheet.Level > 1);
     }
 

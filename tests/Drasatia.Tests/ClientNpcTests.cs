@@ -37,9 +37,11 @@ public class ClientNpcTests
     public void Quests_KillsCountTowardTheQuest()
     {
         var dir = Client.Saved(level: 10, edit: s => { s.Hotbar.AddRange(Client.StrikeOn1); s.Quests.Add(new QuestRecord("ghoul_plague", QuestStatus.Active, [4])); });
-        var r = Client.Play(dir, ["screen", "hold s 3.3", .. Enumerable.Repeat(new[] { "key 1", "wait 0.5" }, 8).SelectMany(l => l), "screen"]);
-        Assert.Contains("Die Ghulplage\n  • Ghule erschlagen 4/5", Client.Screen(r, 0));
-        Assert.Contains("Die Ghulplage\n  Abgabe bei Brann", Client.Screen(r, 1));
+        using var p = Client.Start(dir);
+        Assert.Contains("Die Ghulplage\n  • Ghule erschlagen 4/5", Client.Step(p));
+        p.Send("hold s 3.3");
+        Assert.Contains("Die Ghulplage\n  Abgabe bei Brann", Client.Repeat(p, 20, s => s.Contains("Abgabe bei Brann"), "key 1", "wait 0.5"));
+        Client.Clean(p.Finish());
     }
 
     [Fact]
